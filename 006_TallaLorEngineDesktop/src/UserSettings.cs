@@ -1,0 +1,46 @@
+using System;
+using System.Globalization;
+using System.IO;
+using System.Text.Json;
+using TallaLor.Installer.Compatibility;
+
+namespace TallaLor.Engine.Desktop;
+
+public sealed record Preferences(string Culture, int Concurrency, string Destination);
+
+public sealed class UserSettings
+{
+    internal const int DownloadConcurrency = 4;
+    private readonly string file;
+
+    public UserSettings(string? path = null)
+        => file = path ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+            "Age of Ymir Installer", "settings.json");
+
+    public void Save(Preferences value)
+    {
+        // Rejects a concurrency outside 1 to 4 before any file is touched.
+        if (value.Concurrency is < 1 or > 4) throw new ArgumentOutOfRangeException(nameof(value));
+        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(file))!);
+        // Writes to a uniquely named sibling file and then moves it over the target, so a failed
+        // write leaves the earlier settings file in place.
+        var temp = file + "." + Guid.NewGuid().ToString("N") + ".tmp";
+        try
+        {
+            File.WriteAllBytes(temp, JsonSerializer.SerializeToUtf8Bytes(value with
+            {
+                Concurrency = 4
+            }));
+            Runtime.Move(temp, file, true);
+        }
+        finally
+        {
+            // Removes the temporary file only when the move did not happen.
+            if (File.Exists(temp)) File.Delete(temp);
+        }
+    }
+
+    private static Preferences Default()
+        => new(LocalizationService.DefaultCulture(CultureInfo.CurrentUICulture.Name), DownloadConcurrency,
+            @"C:\Games\Age of Ymir");
+}

@@ -1,0 +1,20 @@
+using System;
+using System.IO;
+using TallaLor.Engine.Core.Common;
+using TallaLor.Engine.Core.Streaming;
+using TallaLor.Installer.Compatibility;
+
+namespace TallaLor.Engine.Windows
+{
+    /// <summary>
+    /// Files are written to staging first and only become visible at their final path after
+    /// CommitStaging.
+    /// </summary>
+    public interface IDestinationWriter : IDisposable
+    {
+        Stream CreateStaging(string relativePath);
+        Stream OpenRead(string relativePath);
+        void CommitStaging(string relativePath);
+        void CreateDirectory(string relativePath);
+    }
+}
