@@ -41,6 +41,13 @@ public sealed record TransferProgress(
 
 public sealed class InstallerEngineException : Exception
 {
+    public InstallerEngineException(ErrorCode code, string? detail = null, Exception? innerException = null)
+        : base(detail is null ? code.ToString() : code + ": " + detail, innerException)
+    {
+        Code = code;
+        Detail = detail!;
+    }
+
     public ErrorCode Code { get; }
 
     public string Detail { get; }
