@@ -57,6 +57,8 @@ internal sealed partial class BackgroundControls
         // Clone keeps the root element valid after the document is disposed.
         using var document=JsonDocument.Parse(stream);return document.RootElement.Clone();
     }
+    internal static bool Valid(string key)=>Catalog.GetProperty("variants").EnumerateArray().Any(v=>v.GetProperty("key").GetString()==key&&key!="");
+    internal static JsonElement Variant(string key)=>Catalog.GetProperty("variants").EnumerateArray().Single(v=>v.GetProperty("key").GetString()==key);
     internal static BitmapSource Poster(string key)
     {
         using var stream=typeof(BackgroundControls).Assembly.GetManifestResourceStream("TallaLor.Installer.Backgrounds."+key+".png")!;

@@ -20,6 +20,14 @@ internal sealed partial class InstallerDesign {
     internal int Number(string key) => this.Values[key].GetInt32();
     internal bool Flag(string key) => this.Values[key].GetBoolean();
     internal string? FileFor(string key) => Media.TryGetValue(Text(key), out var file) ? file : null;
+    internal int Revision => Envelope.GetProperty("revision").GetInt32();
+    /// <summary>
+    /// Icon fields are select fields whose schema options map each choice to a Font Awesome code
+    /// point in hex, for example "f019".
+    /// </summary>
+    internal string Glyph(string key) => char.ConvertFromUtf32(Convert.ToInt32(Schema.GetProperty("fields").GetProperty(key).GetProperty("options").GetProperty(Text(key)).GetString(), 16));
+    /// <summary>Asset fields name media files; every other value is a setting.</summary>
+    internal static bool IsAsset(string key) => Schema.GetProperty("fields").TryGetProperty(key, out var field) && field.GetProperty("type").GetString() == "asset";
     internal static void Use(InstallerDesign value) => Current = value;
     static JsonElement Resource(string name) {
         using var stream = typeof(InstallerDesign).Assembly.GetManifestResourceStream("TallaLor.Installer.Studio." + name)!;
@@ -86,9 +94,9 @@ internal sealed partial class InstallerDesign {
     }
     static InstallerDesign Embedded() {
         var installer = new InstallerDesign(Resource("Snapshot.json"));
-        // Every non-empty string value is treated as a bundled media name, so texts must also
-        // exist as resources or loading fails; Distinct avoids verifying the same file twice.
-        foreach (var name in installer.Values.Where(v => v.Value.ValueKind == JsonValueKind.String && v.Value.GetString() != "").Select(v => v.Value.GetString()!).Distinct()) {
+        // Every non-empty asset value is a bundled media name, so it must exist as a resource or
+        // loading fails; Distinct avoids verifying the same file twice.
+        foreach (var name in installer.Values.Where(v => IsAsset(v.Key) && v.Value.GetString() != "").Select(v => v.Value.GetString()!).Distinct()) {
             using var stream = typeof(InstallerDesign).Assembly.GetManifestResourceStream("TallaLor.Installer.Studio.Media." + name)
                 ?? throw new InvalidDataException("Bundled studio media missing.");
             using var memory = new MemoryStream();
@@ -265,6 +273,15 @@ internal sealed partial class InstallerStudioConnection : IDisposable {
                 }
         } catch (Exception) {
         } finally { this.busy = false; }
+    }
+    /// <summary>
+    /// The presentation lists its media as "media": {"&lt;sha256&gt;.&lt;ext&gt;": {"url", "bytes"}}; only the
+    /// files that the design's asset fields name are fetched.
+    /// </summary>
+    private static IEnumerable<JsonProperty> RequestedMedia(InstallerDesign design) {
+        if (!design.Envelope.TryGetProperty("media", out var media)) return [];
+        var used = design.Values.Where(v => InstallerDesign.IsAsset(v.Key)).Select(v => v.Value.GetString()).ToHashSet();
+        return media.EnumerateObject().Where(item => used.Contains(item.Name)).ToArray();
     }
     private void OnClosed(object? sender, EventArgs args) => Dispose();
     public void Dispose() {

@@ -19,5 +19,16 @@ public enum ErrorCode
     PublishLocked,
     UnknownPublishResult,
     CredentialsUnavailable,
-    InstallLocked
+    InstallLocked,
+    Cancelled,
+    ContentUnavailable,
+    DestinationFailure,
+    InvalidManifestAddress,
+    IoFailure,
+    KeyStoreFailure,
+    MaintenanceFailed,
+    PreconditionFailed,
+    ProtocolViolation,
+    SafetyRejected,
+    VerificationFailure
 }

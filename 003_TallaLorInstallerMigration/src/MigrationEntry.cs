@@ -78,7 +78,7 @@ public static class MigrationEntry
         // Roots longer than 149 characters are rejected, which leaves room for the nested staging,
         // backup and retained paths under the root.
         if(tree.Root.Length>149)
-            throw new InstallerEngineException(ErrorCode.InvalidRequest);
+            throw new InstallerEngineException(ErrorCode.InvalidPath);
         var publicKey=Publisher(resolver);
         // The lease is held for the rest of the run, so a second installer cannot work on the same
         // folder at the same time.
@@ -175,7 +175,7 @@ public static class MigrationEntry
         // The manifest bytes stored in the journal must hash to the signed digest. Otherwise a
         // changed journal could redirect recovery.
         if(MigrationJournal.Hash(plan.ManifestBytes)!=payload.ManifestSha256)
-            throw new InstallerEngineException(ErrorCode.SignatureInvalid);
+            throw new InstallerEngineException(ErrorCode.InvalidSignature);
         var manifest=ProtocolJson.Read<ReleaseManifest>(plan.ManifestBytes);
         ManifestValidator.Validate(manifest,payload);
         return new PinnedRelease(plan.Envelope,payload,plan.ManifestBytes,manifest);
@@ -293,7 +293,7 @@ public static class MigrationEntry
             +files.SelectMany(file=>file.Blocks).GroupBy(block=>block.ObjectSha256)
             .Sum(group=>group.First().StoredLength)+256*1024*1024);
         if(NativeFileSystem.AvailableBytes(tree.Root)<requestedLength)
-            throw new InstallerEngineException(ErrorCode.DiskSpaceUnavailable);
+            throw new InstallerEngineException(ErrorCode.InsufficientSpace);
         var cache=Path.Combine(tree.Root,"TallaLorExt/Installer/Migration/blocks".Replace('/',Path.DirectorySeparatorChar));
         tree.CreateDirectory("TallaLorExt/Installer/Migration/blocks");
         var blocks=files.SelectMany(file=>file.Blocks).GroupBy(block=>block.ObjectSha256)

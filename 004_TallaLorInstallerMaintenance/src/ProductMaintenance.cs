@@ -2,7 +2,6 @@ using TallaLor.Engine.Application;
 using TallaLor.Engine.Core.Protocol;
 using TallaLor.Engine.Installation;
 using TallaLor.Engine.Windows;
-using TallaLor.Installer.Branding;
 using TallaLor.Installer.Compatibility;
 using Microsoft.Win32.SafeHandles;
 using System;

@@ -20,7 +20,7 @@ public static class BlockDecoder
 		ManifestValidator.ValidateBlock(block);
 		using var objectHash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256); using var rawHash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
 		var input = new byte[64 * 1024]; var output = new byte[input.Length]; long storedRead = 0, inputRead = 0, rawRead = 0;
-		void Fail() => throw new InstallerEngineException(ErrorCode.HashMismatch, block.ObjectSha256);
+		void Fail() => throw new InstallerEngineException(ErrorCode.CorruptBlock, block.ObjectSha256);
 		// Raw blocks are stored as-is, so both hashes run over the same bytes and stored and raw
 		// lengths must agree.
 		if (block.Codec == "raw")

@@ -73,7 +73,7 @@ public sealed class BlockDownloader
 					}
 				// The finished file is rehashed from disk; a mismatch is a hard failure and is not
 				// retried.
-				if (!await Matches(cache, name, block, ct)) throw new InstallerEngineException(ErrorCode.HashMismatch, block.ObjectSha256);
+				if (!await Matches(cache, name, block, ct)) throw new InstallerEngineException(ErrorCode.CorruptBlock, block.ObjectSha256);
 				return name;
 			}
 			catch (PermanentTransferException) { failure = new InvalidDataException("The manifest, origin, or digest-addressed block response is permanently invalid."); break; }

@@ -33,7 +33,7 @@ public sealed class FileAssembler
 		// Each block is already verified, but this also catches wrong block order or a file entry
 		// whose blocks do not add up.
 		if (written != file.Length || Runtime.ToHexString(hash.GetHashAndReset()).ToLowerInvariant() != file.Sha256)
-			throw new InstallerEngineException(ErrorCode.HashMismatch, file.Path);
+			throw new InstallerEngineException(ErrorCode.CorruptBlock, file.Path);
 		// Cancellation is honoured up to the commit; after this point the staged file replaces the
 		// target.
 		ct.ThrowIfCancellationRequested(); destination.CommitStaging(file.Path);

@@ -90,7 +90,7 @@ public sealed class InstallCoordinator
         // not a cancellation is rethrown with its stack kept, since the other tasks mostly end as
         // cancellations caused by that failure.
         try { await Task.WhenAll(tasks); }
-        catch { if(ct.IsCancellationRequested) throw new OperationCanceledException(ct); var first=tasks.Where(t=>t.IsFaulted).SelectMany(t=>t.Exception!.InnerExceptions).FirstOrDefault(e=>e is not OperationCanceledException); if(first is not null) ExceptionDispatchInfo.Capture(first).Throw(); throw new InstallerEngineException(ErrorCode.TransferFailure); }
+        catch { if(ct.IsCancellationRequested) throw new OperationCanceledException(ct); var first=tasks.Where(t=>t.IsFaulted).SelectMany(t=>t.Exception!.InnerExceptions).FirstOrDefault(e=>e is not OperationCanceledException); if(first is not null) ExceptionDispatchInfo.Capture(first).Throw(); throw new InstallerEngineException(ErrorCode.NetworkFailed); }
         ct.ThrowIfCancellationRequested();
         // The file checkpoint is reset before Installing is saved, so a resume never mixes
         // checkpoint data from an earlier phase.
@@ -121,8 +121,8 @@ public sealed class InstallCoordinator
         catch(OperationCanceledException) when (ct.IsCancellationRequested) { if(state is not null && state.Phase!="Completed") TrySave(state with{Phase="Paused"}); throw; }
         catch(Exception ex) { if(state is not null && state.Phase!="Completed") TrySave(state with{Phase="Failed"}); if(ex is InstallerEngineException) throw;
             // Win32 codes 39 and 112 in the low 16 bits of the HResult both mean the disk is full,
-            // so they map to LowSpace. Any other IOException maps to DestinationFailure.
-            if(ex is IOException io){int code=io.HResult&0xffff; throw new InstallerEngineException(code is 39 or 112?ErrorCode.LowSpace:ErrorCode.DestinationFailure,innerException:ex);}                 if(ex is UnauthorizedAccessException) throw new InstallerEngineException(ErrorCode.DestinationFailure,innerException:ex); throw; }
+            // so they map to InsufficientSpace. Any other IOException maps to DestinationFailure.
+            if(ex is IOException io){int code=io.HResult&0xffff; throw new InstallerEngineException(code is 39 or 112?ErrorCode.InsufficientSpace:ErrorCode.DestinationFailure,innerException:ex);}                 if(ex is UnauthorizedAccessException) throw new InstallerEngineException(ErrorCode.DestinationFailure,innerException:ex); throw; }
     }
     /// <summary>
     /// Saving a phase on an error path must not hide the original exception, so known save errors

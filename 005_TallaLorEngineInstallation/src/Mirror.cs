@@ -66,8 +66,8 @@ public sealed class ReleaseResolver
             var manifestBytes = await FetchAsync(_client, new Uri(origin, payload.ManifestPath), 16 * 1024 * 1024, deadline.Token);
             return Verify(envelope, payload, manifestBytes);
         }
-        catch (JsonException exception) { throw new InstallerEngineException(ErrorCode.ManifestInvalid, innerException: exception); }
-        catch (OperationCanceledException exception) when (!ct.IsCancellationRequested) { throw new InstallerEngineException(ErrorCode.NetworkUnavailable, innerException: exception); }
+        catch (JsonException exception) { throw new InstallerEngineException(ErrorCode.InvalidRelease, innerException: exception); }
+        catch (OperationCanceledException exception) when (!ct.IsCancellationRequested) { throw new InstallerEngineException(ErrorCode.NetworkFailed, innerException: exception); }
     }
 
     private PinnedRelease Verify(SignedLatest envelope, LatestPayload payload, byte[] bytes)
@@ -77,7 +77,7 @@ public sealed class ReleaseResolver
         // must be lowercase to match.
         if (bytes.Length > 16 * 1024 * 1024
             || Runtime.ToHexString(Cryptography.HashData(bytes)).ToLowerInvariant() != payload.ManifestSha256)
-            throw new InstallerEngineException(ErrorCode.ManifestInvalid);
+            throw new InstallerEngineException(ErrorCode.InvalidRelease);
 
         try
         {
@@ -85,7 +85,7 @@ public sealed class ReleaseResolver
             ManifestValidator.Validate(manifest, payload);
             return new PinnedRelease(envelope, payload, bytes, manifest);
         }
-        catch (JsonException exception) { throw new InstallerEngineException(ErrorCode.ManifestInvalid, innerException: exception); }
+        catch (JsonException exception) { throw new InstallerEngineException(ErrorCode.InvalidRelease, innerException: exception); }
     }
 
     internal static async Task<byte[]> FetchAsync(HttpClient client, Uri uri, int limit, CancellationToken ct)
@@ -98,7 +98,7 @@ public sealed class ReleaseResolver
             // This early reject only runs when the server sends a length. The loop below enforces
             // the limit anyway.
             if (response.Content.Headers.ContentLength > limit)
-                throw new InstallerEngineException(ErrorCode.ManifestInvalid);
+                throw new InstallerEngineException(ErrorCode.InvalidRelease);
             var input = await Runtime.ReadAsStreamAsync(response.Content, ct);
             try
             {
@@ -110,7 +110,7 @@ public sealed class ReleaseResolver
                     if (read == 0) break;
                     // The check runs before writing, so the buffer never grows past the limit,
                     // whatever the header said.
-                    if (result.Length + read > limit) throw new InstallerEngineException(ErrorCode.ManifestInvalid);
+                    if (result.Length + read > limit) throw new InstallerEngineException(ErrorCode.InvalidRelease);
                     result.Write(buffer, 0, read);
                 }
                 return result.ToArray();
@@ -122,7 +122,7 @@ public sealed class ReleaseResolver
             }
         }
         catch (Exception exception) when (exception is HttpRequestException or IOException)
-        { throw new InstallerEngineException(ErrorCode.NetworkUnavailable, innerException: exception); }
+        { throw new InstallerEngineException(ErrorCode.NetworkFailed, innerException: exception); }
     }
 }
 
@@ -154,11 +154,11 @@ public sealed partial class SessionStore
             || session.Phase is not ("Preparing" or "Downloading" or "Installing" or "Paused" or "Failed" or "Completed")
             || session.CompletedFiles is null
             || session.CompletedFiles.Any(p => !release.Manifest.Files.Any(f => f.Path == p)))
-            throw new InstallerEngineException(ErrorCode.ManifestInvalid);
+            throw new InstallerEngineException(ErrorCode.InvalidRelease);
         // Once a folder holds a session, it can only be saved again for the same signed envelope.
         var existing = Load(session.Destination);
         if (existing is not null && existing.Release.Envelope != session.Release.Envelope)
-            throw new InstallerEngineException(ErrorCode.ManifestInvalid);
+            throw new InstallerEngineException(ErrorCode.InvalidRelease);
 
         using var destination = Open(session.Destination);
         // The stored destination is the root path reported by the opened folder, not the string
@@ -185,7 +185,7 @@ public sealed partial class SessionStore
     {
         if (bytes.Length > 16 * 1024 * 1024
             || Runtime.ToHexString(Cryptography.HashData(bytes)).ToLowerInvariant() != payload.ManifestSha256)
-            throw new InstallerEngineException(ErrorCode.ManifestInvalid);
+            throw new InstallerEngineException(ErrorCode.InvalidRelease);
         var manifest = ProtocolJson.Read<ReleaseManifest>(bytes);
         ManifestValidator.Validate(manifest, payload);
         return new PinnedRelease(envelope, payload, bytes, manifest);

@@ -1,4 +1,3 @@
-using TallaLor.Installer.Branding;
 using TallaLor.Installer.Compatibility;
 
 namespace TallaLor.Engine.Desktop;

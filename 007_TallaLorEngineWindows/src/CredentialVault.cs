@@ -1,3 +1,4 @@
+using System.IO;
 using System.Security.Cryptography;
 using System.Text;
 using TallaLor.Engine.Core.Protocol;
@@ -45,7 +46,7 @@ public sealed class CredentialVault
         }
         catch (Exception ex) when (ex is CryptographicException or IOException or UnauthorizedAccessException)
         {
-            throw new InstallerEngineException(ErrorCode.CredentialUnavailable, innerException: ex);
+            throw new InstallerEngineException(ErrorCode.CredentialsUnavailable, innerException: ex);
         }
     }
 
@@ -55,12 +56,12 @@ public sealed class CredentialVault
         try
         {
             // A missing file, another user's data or a mismatched name all surface as
-            // CredentialUnavailable.
+            // CredentialsUnavailable.
             return ProtectedData.Unprotect(File.ReadAllBytes(path), Encoding.UTF8.GetBytes("TallaLor:" + name), DataProtectionScope.CurrentUser);
         }
         catch (Exception ex) when (ex is CryptographicException or IOException or UnauthorizedAccessException)
         {
-            throw new InstallerEngineException(ErrorCode.CredentialUnavailable, innerException: ex);
+            throw new InstallerEngineException(ErrorCode.CredentialsUnavailable, innerException: ex);
         }
     }
 }

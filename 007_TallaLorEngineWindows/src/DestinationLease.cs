@@ -31,13 +31,13 @@ public sealed class DestinationLease : IAsyncDisposable
                 using var mutex = new Mutex(false, name);
                 try { acquired = mutex.WaitOne(0); }
                 catch (AbandonedMutexException) { acquired = true; }
-                if (!acquired) throw new InstallerEngineException(ErrorCode.Conflict);
+                if (!acquired) throw new InstallerEngineException(ErrorCode.InstallLocked);
                 lease.ready.TrySetResult();
                 // Blocks until DisposeAsync signals release.
                 lease.release.Wait();
                 if (acquired) { mutex.ReleaseMutex(); acquired = false; }
             }
-            catch (Exception ex) { lease.ready.TrySetException(ex is UnauthorizedAccessException ? new InstallerEngineException(ErrorCode.PermissionDenied, innerException: ex) : ex); }
+            catch (Exception ex) { lease.ready.TrySetException(ex is UnauthorizedAccessException ? new InstallerEngineException(ErrorCode.AccessDenied, innerException: ex) : ex); }
             finally { lease.stopped.TrySetResult(); }
         }) { IsBackground = true, Name = "Age of Ymir destination mutex" };
         thread.Start();

@@ -1,7 +1,5 @@
 using System;
 using System.IO;
-using TallaLor.Engine.Core.Common;
-using TallaLor.Engine.Core.Streaming;
 using TallaLor.Installer.Compatibility;
 
 namespace TallaLor.Engine.Windows

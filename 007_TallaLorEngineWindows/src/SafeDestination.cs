@@ -51,7 +51,7 @@ public sealed class SafeDestination : IDestinationWriter, IDisposable
             if (entries.Count == 0) return result;
             // A non-empty folder is resumed only when the caller allows it and a .tallalor-install
             // directory is present.
-            if (!allowOwnedResume || !entries.Any(entry => entry.Name.Equals(".tallalor-install", StringComparison.OrdinalIgnoreCase) && entry.IsDirectory)) throw new InstallerEngineException(ErrorCode.InstallationOwnedByAnotherUser);
+            if (!allowOwnedResume || !entries.Any(entry => entry.Name.Equals(".tallalor-install", StringComparison.OrdinalIgnoreCase) && entry.IsDirectory)) throw new InstallerEngineException(ErrorCode.DestinationNotEmpty);
             var committed = result.InternalExists("state.json");
             // With neither state file present, only a folder holding nothing but leftover
             // bootstrap temp files counts as an unfinished install.
@@ -65,7 +65,7 @@ public sealed class SafeDestination : IDestinationWriter, IDisposable
             var state = committed ? document.RootElement : document.RootElement.GetProperty("state");
             // A different schema, a finished install, or state recorded for another destination
             // all count as not owned.
-            if (state.GetProperty("schemaVersion").GetInt32() != 1 || state.GetProperty("phase").GetString() == "Completed" || !string.Equals(state.GetProperty("destination").GetString(), tree.RootPath, StringComparison.OrdinalIgnoreCase)) throw new InstallerEngineException(ErrorCode.InstallationOwnedByAnotherUser);
+            if (state.GetProperty("schemaVersion").GetInt32() != 1 || state.GetProperty("phase").GetString() == "Completed" || !string.Equals(state.GetProperty("destination").GetString(), tree.RootPath, StringComparison.OrdinalIgnoreCase)) throw new InstallerEngineException(ErrorCode.DestinationNotEmpty);
             return result;
         }
         catch (Exception exception)

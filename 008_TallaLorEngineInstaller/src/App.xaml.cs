@@ -83,7 +83,7 @@ public partial class App : Application
                 }
                 if (state == "failed")
                 {
-                    throw new InstallerEngineException(ErrorCode.TransportFailure);
+                    throw new InstallerEngineException(ErrorCode.NetworkFailed);
                 }
                 // Downloading and paused previews never finish on their own; only cancellation
                 // ends this delay.
@@ -130,7 +130,7 @@ public partial class App : Application
             }
             else if (state is "completed" or "failed")
             {
-                // Awaiting lets "completed" settle and "failed" surface its TransportFailure
+                // Awaiting lets "completed" settle and "failed" surface its NetworkFailed
                 // through the model before the capture.
                 await installation;
             }

@@ -9,10 +9,9 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
-using TallaLor.Installer.Branding;
 using TallaLor.Installer.Compatibility;
 
-namespace TallaLor.Installer.Branding
+namespace TallaLor.Installer
 {
     internal sealed class VideoFrameImage : Image
     {
