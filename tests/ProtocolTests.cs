@@ -11,7 +11,7 @@ public class ProtocolTests
     const string ReleaseId = "0123456789abcdef0123456789abcdef";
     static readonly LatestPayload Payload = new(1, ReleaseId, "releases/" + ReleaseId + "/manifest.json", new string('a', 64), 5);
 
-    static BlockRef Raw(byte[] bytes) => new(Hash(bytes), bytes.Length, Hash(bytes), bytes.Length, "raw");
+    static BlockRef Raw(byte[] bytes) => new(Hash(bytes), bytes.Length, Hash(bytes), bytes.Length, "raw", "/objects/" + Hash(bytes));
     static FileEntry File(string path, byte[] bytes) => new(path, bytes.Length, Hash(bytes), [Raw(bytes)]);
     static ReleaseManifest Manifest(params FileEntry[] files) => new(1, ReleaseId, DateTimeOffset.UnixEpoch, ManifestValidator.EntryPoint, ["data"], files);
     static readonly FileEntry Launcher = File(ManifestValidator.EntryPoint, "abc"u8.ToArray());
@@ -75,8 +75,8 @@ public class ProtocolTests
         foreach (var (manifest, payload) in releaseErrors)
             Assert.Equal(ErrorCode.InvalidRelease, Code(() => ManifestValidator.Validate(manifest, payload)));
         ManifestValidator.Validate(Manifest(Launcher, new FileEntry("empty", 0, Hash([]), [])), Total(3));
-        ManifestValidator.ValidateBlock(new BlockRef(new string('1', 64), 3, new string('2', 64), 9, "br"));
-        Assert.Equal(ErrorCode.InvalidRelease, Code(() => ManifestValidator.ValidateBlock(new BlockRef(new string('1', 64), 0, new string('1', 64), 0, "raw"))));
+        ManifestValidator.ValidateBlock(new BlockRef(new string('1', 64), 3, new string('2', 64), 9, "br", "/o"));
+        Assert.Equal(ErrorCode.InvalidRelease, Code(() => ManifestValidator.ValidateBlock(new BlockRef(new string('1', 64), 0, new string('1', 64), 0, "raw", "/o"))));
     }
 
     [Fact]

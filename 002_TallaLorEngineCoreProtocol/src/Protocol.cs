@@ -37,7 +37,7 @@ public sealed record TransferProgress(
     string Stage,
     long CompletedBytes,
     long TotalBytes,
-    string CurrentPath);
+    string? CurrentPath = null);
 
 public sealed class InstallerEngineException : Exception
 {
