@@ -53,7 +53,7 @@ internal sealed class MigrationRecord {
 /// replay enforces a fixed state machine.
 /// </summary>
 internal sealed class MigrationJournal : IDisposable {
-    static readonly byte[] Magic = Encoding.ASCII.GetBytes("Age of Beldemex migration journal v1\n");
+    static readonly byte[] Magic = Encoding.ASCII.GetBytes("Age of Ymir migration journal v1\n");
     static readonly JsonSerializerOptions Json = new() { PropertyNamingPolicy = JsonNamingPolicy.CamelCase, MaxDepth = 32 };
     readonly MigrationTree tree;
     public List<MigrationRecord> Records { get; } = new();

@@ -87,7 +87,7 @@ internal static class MigrationPolicy
     Require(values, "ROCred/ConfigID", "tallalor.launcher");
     Require(values, "ROCred/DevMode", "0");
     Require(values, "ROCred/PolicyNoCredentials", "1");
-    Require(values, "ROCred.Buttons.LAUNCH#1/ActionData", "\"Age of Beldemex.exe\" 1rag1");
+    Require(values, "ROCred.Buttons.LAUNCH#1/ActionData", "\"Age of Ymir.exe\" 1rag1");
     Require(values, "ROCred.Buttons.LAUNCH#1/ActionHandler", "");
     // Only the Main patcher section may exist. Any other "ROCred.Patchers.*" section counts as a
     // second channel.
@@ -128,7 +128,7 @@ internal static class MigrationPolicy
         file.Path.StartsWith("TallaLorExt/Installer/", StringComparison.OrdinalIgnoreCase)))
       throw new InvalidDataException("A complete production client manifest is required for migration.");
     var names = new HashSet<string>(manifest!.Files.Select(file => file.Path), IgnoreCase);
-    foreach(var name in new[] { "Age of Beldemex.exe", "TallaLor Launcher.exe", "TallaLor Updater.exe", "TallaLor Updater.ini",
+    foreach(var name in new[] { "Age of Ymir.exe", "TallaLor Launcher.exe", "TallaLor Updater.exe", "TallaLor Updater.ini",
       "apatch.inf", "DATA.INI", "TallaLorExt/TallaLorExt.dll", "adata.grf", "data.grf", "gepard.grf" })
       if(!names.Contains(name)) throw new InvalidDataException("The signed full client is incomplete.");
   }

@@ -22,6 +22,14 @@ internal sealed class MigrationMaintenanceState
     pair => new MigrationPin { Bytes = pair.Value.Length, Sha256 = MigrationJournal.Hash(pair.Value) }, StringComparer.OrdinalIgnoreCase);
 }
 
+/// <summary>Registration steps of a migration; the product maintenance part carries them out.</summary>
+internal interface IMigrationMaintenance
+{
+  MigrationMaintenanceState Prepare(PinnedRelease release, string root, string productId, byte[]? previous, bool recovery);
+  void Complete(MigrationMaintenanceState state);
+  void Rollback(MigrationMaintenanceState state);
+}
+
 internal sealed class MigrationMaintenance : IMigrationMaintenance
 {
   private const string Record = "TallaLorExt/Installer/product.json";

@@ -25,8 +25,8 @@ public sealed class BlockDownloader
 	{
 		ManifestValidator.ValidateBlock(block);
 		// The cache file is named by the stored digest, so a complete, matching file can be reused
-		// without downloading.
-		using var cache = new OwnedDirectory(cacheDirectory); string name = block.ObjectSha256 + ".bin";
+		// without downloading. Bytes arrive in a .part file that becomes the .bin once complete.
+		using var cache = new OwnedDirectory(cacheDirectory); string name = block.ObjectSha256 + ".bin", part = block.ObjectSha256 + ".part";
 		if (await Matches(cache, name, block, ct)) return name;
 		Uri uri = new Uri(origin, block.ObjectPath.StartsWith("/") ? block.ObjectPath : throw new InstallerEngineException(ErrorCode.ProtocolViolation));
 		int attempt = 0; Exception? failure = null;
@@ -36,7 +36,7 @@ public sealed class BlockDownloader
 			// satisfy the block.
 			if (await Matches(cache, name, block, ct)) return name;
 			long offset;
-			try { offset = cache.Length(name); } catch (FileNotFoundException) { offset = 0L; }
+			try { offset = cache.Length(part); } catch (FileNotFoundException) { offset = 0L; }
 			using var request = new HttpRequestMessage(HttpMethod.Get, uri);
 			// Resume from the bytes already cached, asking for the rest of the stored length; 1000
 			// cached of 4096 requests bytes 1000-4095.
@@ -61,7 +61,7 @@ public sealed class BlockDownloader
 				// The linked token lets an idle read be cancelled without cancelling the caller's
 				// token.
 				TimeSpan idle = inactivity ?? Timeout.InfiniteTimeSpan; using var timeout = CancellationTokenSource.CreateLinkedTokenSource(ct); CancellationToken token = timeout.Token; var bytes = new byte[64 * 1024];
-				using (var writer = cache.Open(name, offset == 0 ? FileMode.Create : FileMode.Append, FileAccess.Write, FileShare.ReadWrite))
+				using (var writer = cache.Open(part, offset == 0 ? FileMode.Create : FileMode.Append, FileAccess.Write, FileShare.ReadWrite))
 					for (long total = offset; total < block.StoredLength;)
 					{
 						// The inactivity timer covers one read and one write, and is disarmed
@@ -69,10 +69,11 @@ public sealed class BlockDownloader
 						timeout.CancelAfter(idle);
 						int n = await Runtime.ReadAsync(body, bytes.AsMemory(0, (int)Math.Min(bytes.Length, block.StoredLength - total)), token);
 						if (n == 0) throw new EndOfStreamException();
-						await Runtime.WriteAsync(writer, bytes.AsMemory(0, n), token); timeout.CancelAfter(Timeout.InfiniteTimeSpan); total += n; progress?.Report(new TransferProgress(total, null));
+						await Runtime.WriteAsync(writer, bytes.AsMemory(0, n), token); timeout.CancelAfter(Timeout.InfiniteTimeSpan); total += n; progress?.Report(new TransferProgress("download", total, block.StoredLength));
 					}
 				// The finished file is rehashed from disk; a mismatch is a hard failure and is not
 				// retried.
+				cache.Move(part, name);
 				if (!await Matches(cache, name, block, ct)) throw new InstallerEngineException(ErrorCode.CorruptBlock, block.ObjectSha256);
 				return name;
 			}
@@ -97,6 +98,7 @@ public sealed class BlockDownloader
 	private static bool ValidRange(HttpResponseMessage r, long offset, long length) { ContentRangeHeaderValue? c = r.Content.Headers.ContentRange; return c != null && c.Unit == "bytes" && c.From == offset && c.To == length - 1 && c.Length == length; }
 	private static async Task<bool> Matches(OwnedDirectory cache, string name, BlockRef block, CancellationToken ct)
 	{
+		if (!cache.Exists(name)) return false;
 		using Stream input = cache.Open(name, FileMode.Open, FileAccess.Read);
 		return input.Length == block.StoredLength && Runtime.ToHexString(await Cryptography.HashDataAsync(input, ct)).ToLowerInvariant() == block.ObjectSha256;
 	}

@@ -48,7 +48,7 @@ public sealed class InstallCoordinator
         }
         progress?.Report(new TransferProgress("preparing", 0, 1));
         ct.ThrowIfCancellationRequested();
-        using var writer = _writerFactory?.Invoke(destination, true) ?? SafeDestination.Open(destination, createNew: true);
+        using var writer = _writerFactory?.Invoke(destination, true) ?? SafeDestination.Open(destination, true);
         var manifest = state.Release.Manifest;
         var verifiedFiles = await VerifyFiles(manifest, writer, progress, ct);
         var cache = Path.Combine(Path.GetFullPath(destination), ".tallalor-install", "blocks");
@@ -139,7 +139,7 @@ public sealed class InstallCoordinator
     /// errors throw.
     /// </summary>
     private static async Task<HashSet<string>> VerifyFiles(ReleaseManifest manifest,IDestinationWriter writer,IProgress<TransferProgress>? progress,CancellationToken ct){var verified=new HashSet<string>(StringComparer.Ordinal);foreach(var f in manifest.Files){ct.ThrowIfCancellationRequested();progress?.Report(new TransferProgress("verify",0,f.Length,f.Path));
-        try{using var stream=writer.Open(f.Path,System.IO.FileMode.Open,FileAccess.Read);if(stream.Length!=f.Length)continue;using var sha=IncrementalHash.CreateHash(HashAlgorithmName.SHA256);var b=new byte[Cryptography.CopyBufferSize];long done=0;while(true){var n=await stream.ReadAsync(b,0,b.Length,ct);if(n==0)break;sha.AppendData(b,0,n);done+=n;progress?.Report(new TransferProgress("verify",done,f.Length,f.Path));}
+        try{using var stream=writer.OpenRead(f.Path);if(stream.Length!=f.Length)continue;using var sha=IncrementalHash.CreateHash(HashAlgorithmName.SHA256);var b=new byte[Cryptography.CopyBufferSize];long done=0;while(true){var n=await stream.ReadAsync(b,0,b.Length,ct);if(n==0)break;sha.AppendData(b,0,n);done+=n;progress?.Report(new TransferProgress("verify",done,f.Length,f.Path));}
         if(Runtime.ToHexString(sha.GetHashAndReset()).ToLowerInvariant()==f.Sha256)verified.Add(f.Path);}catch(ChecksumMismatchException ex){throw new InstallerEngineException(ErrorCode.VerificationFailure,innerException:ex);}catch(IOException ex){throw new InstallerEngineException(ErrorCode.DestinationFailure,innerException:ex);}catch(UnauthorizedAccessException ex){throw new InstallerEngineException(ErrorCode.DestinationFailure,innerException:ex);}}
         return verified;
     }

@@ -39,13 +39,13 @@ public sealed record SessionBootstrap(
 public sealed class ReleaseResolver
 {
     private HttpClient _client;
-    private byte[] _spki;
+    private byte[] spki;
     private readonly Uri origin;
 
     public ReleaseResolver(HttpClient client, Uri baseUri, byte[] spki, bool allowLoopbackHttp = false)
     {
         _client = client;
-        _spki = spki;
+        this.spki = spki;
         origin = HttpTransport.Origin(baseUri, allowLoopbackHttp);
     }
 
@@ -62,7 +62,7 @@ public sealed class ReleaseResolver
             var envelope = ProtocolJson.Read<SignedLatest>(latestBytes);
             // The signature is checked before ManifestPath is used, so the second request only
             // goes to a path taken from a verified payload.
-            var payload = LatestSigner.Verify(envelope, _spki);
+            var payload = LatestSigner.Verify(envelope, spki);
             var manifestBytes = await FetchAsync(_client, new Uri(origin, payload.ManifestPath), 16 * 1024 * 1024, deadline.Token);
             return Verify(envelope, payload, manifestBytes);
         }
@@ -142,7 +142,7 @@ public sealed partial class SessionStore
     /// create a missing folder.
     /// </summary>
     private Windows.SafeDestination Open(string root) =>
-        _factory?.Invoke(root, true) ?? Windows.SafeDestination.Open(root, createIfMissing: true);
+        _factory?.Invoke(root, true) ?? Windows.SafeDestination.Open(root, true);
 
     public void Save(InstallSession session)
     {
