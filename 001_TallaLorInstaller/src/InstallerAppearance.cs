@@ -46,7 +46,7 @@ internal sealed class InstallerAppearance {
     };
     static string PreferencePath =>
         Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
-            "Age of Beldemex Installer", "color-mode.txt");
+            "Age of Ymir Installer", "color-mode.txt");
     internal bool Light => Mode == "light";
     internal string Mode {
         get {

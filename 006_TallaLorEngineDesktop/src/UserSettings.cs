@@ -6,7 +6,7 @@ using TallaLor.Installer.Compatibility;
 
 namespace TallaLor.Engine.Desktop;
 
-public sealed record Preferences(string Culture, int Concurrency, string Destination);
+public sealed record Preferences(string Culture, int Concurrency, string Destination, bool CreateShortcut = true);
 
 public sealed class UserSettings
 {
@@ -38,6 +38,20 @@ public sealed class UserSettings
             // Removes the temporary file only when the move did not happen.
             if (File.Exists(temp)) File.Delete(temp);
         }
+    }
+
+    /// <summary>
+    /// A missing, unreadable or damaged file, or values Save would refuse, give the defaults.
+    /// </summary>
+    public Preferences Load()
+    {
+        try
+        {
+            var value = JsonSerializer.Deserialize<Preferences>(File.ReadAllBytes(file));
+            if (value is { Culture: not null, Destination: not null, Concurrency: >= 1 and <= 4 }) return value;
+        }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or JsonException) { }
+        return Default();
     }
 
     private static Preferences Default()
