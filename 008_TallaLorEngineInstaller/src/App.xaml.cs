@@ -94,7 +94,7 @@ public partial class App : Application
         MainWindow? window = null;
         var model = new InstallerViewModel(
             runSession,
-            root => Task.Run(() => ShortcutService.Create(root, Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "Age of Beldemex.lnk"))),
+            root => Task.Run(() => ShortcutService.Create(root, Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "Age of Ymir.lnk"))),
             root => TallaLor.Installer.LauncherHandoff.ConfirmStarted(Process.Start(new ProcessStartInfo(Path.Combine(root, "TallaLor Launcher.exe")) { WorkingDirectory = root, UseShellExecute = true })),
             renderPreview ? new UserSettings(previewPreferences) : settings,
             preferences,
@@ -102,9 +102,15 @@ public partial class App : Application
             renderPreview ? null : cancellation =>
             {
                 var runtime = new VisualCppRuntimeService(this.client);
+                // The dialog is shown only when the runtime is missing, or with the error when the
+                // check itself failed.
+                string? checkFailed = null;
+                try { if (runtime.IsInstalled()) return Task.FromResult(true); }
+                catch (RuntimeSetupException exception) { checkFailed = exception.MessageKey; }
                 // The window variable is assigned before StartAsync can reach this callback, so
-                // the null-forgiving access holds in normal startup.
-                return window!.Dispatcher.InvokeAsync(() => new RuntimePrerequisiteWindow(new RuntimePrerequisiteViewModel(runtime, locale)).ShowDialog().GetValueOrDefault()).Task;
+                // the null-forgiving access holds in normal startup. The installer window owns the
+                // dialog, so the theme styles it when it loads.
+                return window!.Dispatcher.InvokeAsync(() => new RuntimePrerequisiteWindow(new RuntimePrerequisiteViewModel(runtime, locale, checkFailed)) { Owner = window }.ShowDialog().GetValueOrDefault()).Task;
             });
         if (renderPreview)
         {
