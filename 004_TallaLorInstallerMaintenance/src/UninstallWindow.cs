@@ -316,14 +316,19 @@ public static class UninstallHost
             catch (ArgumentException)
             {
             }
-            Application application = new() { ShutdownMode = ShutdownMode.OnMainWindowClose };
-            MainWindow window = UninstallWindow.Create(originalRoot, product, key, new WindowsProductRegistration());
-            application.MainWindow = window;
-            using (Stream icon = typeof(UninstallHost).Assembly.GetManifestResourceStream("TallaLor.Installer.Uninstall.ico")!)
-                window.Icon = BitmapFrame.Create(icon, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.OnLoad);
-            return application.Run(window);
+            return ShowRemoval(originalRoot, product, key);
         }
         finally { ScheduleCleanup(temporary); }
+    }
+    /// <summary>The removal window lives in its own method, so Run's checks need no WPF assembly.</summary>
+    private static int ShowRemoval(string originalRoot, ProductRecord product, byte[] key)
+    {
+        Application application = new() { ShutdownMode = ShutdownMode.OnMainWindowClose };
+        MainWindow window = UninstallWindow.Create(originalRoot, product, key, new WindowsProductRegistration());
+        application.MainWindow = window;
+        using (Stream icon = typeof(UninstallHost).Assembly.GetManifestResourceStream("TallaLor.Installer.Uninstall.ico")!)
+            window.Icon = BitmapFrame.Create(icon, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.OnLoad);
+        return application.Run(window);
     }
     private static void ScheduleCleanup(string folder)
     {

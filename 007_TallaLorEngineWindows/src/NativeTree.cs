@@ -103,7 +103,7 @@ internal sealed class NativeTree : IDisposable
 /// </summary>
 public static class NativeFileSystem
 {
-    private const uint FileGenericRead = 0x120089, FileGenericWrite = 0x120116, FileReadAttributes = 0x80, Delete = 0x10000;
+    private const uint FileGenericRead = 0x120089, FileGenericWrite = 0x120116, FileReadAttributes = 0x80, FileWriteAttributes = 0x100, Delete = 0x10000;
     private const uint ShareRead = 1, ShareAll = 7;
     private const uint DirectoryFile = 0x1, SynchronousIoNonAlert = 0x20, NonDirectoryFile = 0x40, OpenReparsePoint = 0x200000;
     private const uint AttributeDirectory = 0x10, AttributeReparsePoint = 0x400;
@@ -295,7 +295,8 @@ public static class NativeFileSystem
     internal static SafeFileHandle Child(SafeFileHandle parent, string name, bool directory, uint disposition, FileAccess access, bool delete)
     {
         RequireComponent(name);
-        var rights = FileReadAttributes | (access.HasFlag(FileAccess.Read) ? FileGenericRead : 0) | (access.HasFlag(FileAccess.Write) ? FileGenericWrite : 0) | (delete ? Delete : 0);
+        // A handle opened for deletion may also clear a read-only attribute that would block it.
+        var rights = FileReadAttributes | (access.HasFlag(FileAccess.Read) ? FileGenericRead : 0) | (access.HasFlag(FileAccess.Write) ? FileGenericWrite : 0) | (delete ? Delete | FileWriteAttributes : 0);
         var options = (directory ? DirectoryFile : NonDirectoryFile) | SynchronousIoNonAlert | OpenReparsePoint;
         var buffer = Marshal.StringToHGlobalUni(name);
         var unicode = Marshal.AllocHGlobal(Marshal.SizeOf<UnicodeString>());
