@@ -112,12 +112,13 @@ public partial class App : Application
                 // dialog, so the theme styles it when it loads.
                 return window!.Dispatcher.InvokeAsync(() => new RuntimePrerequisiteWindow(new RuntimePrerequisiteViewModel(runtime, locale, checkFailed)) { Owner = window }.ShowDialog().GetValueOrDefault()).Task;
             });
+        window = new MainWindow(model);
         if (renderPreview)
         {
-            // Keeps preview runs from writing a shortcut onto the real desktop.
+            // Keeps preview runs from writing a shortcut onto the real desktop. It is set after the
+            // window, whose branding seeds the choice on a first run.
             model.CreateShortcut = false;
         }
-        window = new MainWindow(model);
         this.MainWindow = window;
         if (!renderPreview)
         {
