@@ -162,6 +162,13 @@ public sealed class EngineTests : IDisposable
         await Downloader().DownloadAsync(RawBlock, cache, null, CancellationToken.None);
         Assert.Equal((RawBlock.ObjectPath, "bytes=1000-2999"), Assert.Single(host.Seen));
         Assert.Equal(RawBytes, File.ReadAllBytes(Cached(RawBlock)));
+        // A complete partial file left before its rename is taken without a request.
+        host.Seen.Clear();
+        File.Delete(Cached(RawBlock));
+        File.WriteAllBytes(Cached(RawBlock, ".part"), RawBytes);
+        await Downloader().DownloadAsync(RawBlock, cache, null, CancellationToken.None);
+        Assert.Empty(host.Seen);
+        Assert.Equal(RawBytes, File.ReadAllBytes(Cached(RawBlock)));
     }
 
     [Fact]

@@ -37,6 +37,9 @@ public sealed class BlockDownloader
 			if (await Matches(cache, name, block, ct)) return name;
 			long offset;
 			try { offset = cache.Length(part); } catch (FileNotFoundException) { offset = 0L; }
+			// A partial file that already holds every byte, left by a run stopped before its
+			// rename, needs no request; the check above then judges it as the cached block.
+			if (offset >= block.StoredLength) { cache.Move(part, name); continue; }
 			using var request = new HttpRequestMessage(HttpMethod.Get, uri);
 			// Resume from the bytes already cached, asking for the rest of the stored length; 1000
 			// cached of 4096 requests bytes 1000-4095.
