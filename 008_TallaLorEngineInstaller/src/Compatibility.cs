@@ -17,7 +17,7 @@ internal static partial class Runtime
     /// </summary>
     public static bool VerifyPackagedRuntime()
     {
-        foreach (var name in new[] { "TallaLor.Installer.Maintenance", "TallaLor.Installer.Migration", "TallaLor.Engine.Desktop", "TallaLor.Installer" })
+        foreach (var name in new[] { "TallaLor.Installer.Maintenance", "TallaLor.Installer.Migration", "TallaLor.Engine.Desktop" })
         {
             try { Assembly.Load(name); }
             catch (Exception exception) when (exception is FileNotFoundException or FileLoadException or BadImageFormatException)
