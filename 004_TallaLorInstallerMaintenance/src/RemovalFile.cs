@@ -1,6 +1,5 @@
 using System.IO;
 using System.Reflection;
-using System.Runtime.ExceptionServices;
 using Microsoft.Win32.SafeHandles;
 using TallaLor.Engine.Windows;
 
@@ -17,8 +16,7 @@ internal static class RemovalFile
     /// </summary>
     public static SafeFileHandle Open(SafeFileHandle parentDirectory, string name)
     {
-        try { return (SafeFileHandle)Child.Invoke(null, [parentDirectory, name, false, 1u, FileAccess.Read, true])!; }
-        catch (TargetInvocationException exception) when (exception.InnerException is not null) { ExceptionDispatchInfo.Capture(exception.InnerException).Throw(); throw; }
+        return TallaLor.Installer.Maintenance.ProductTree.Invoke(() => (SafeFileHandle)Child.Invoke(null, [parentDirectory, name, false, 1u, FileAccess.Read, true])!);
     }
 
     public static long Length(SafeFileHandle handle) => RandomAccess.GetLength(handle);

@@ -1,6 +1,5 @@
 using System.Reflection;
 using System.Runtime.CompilerServices;
-using System.Runtime.ExceptionServices;
 using System.Text;
 using TallaLor.Engine.Installation;
 using TallaLor.Engine.Windows;
@@ -46,8 +45,7 @@ internal static partial class Runtime
     public static void CompleteInstallation(InstallSession session)
     {
         var maintenance = Assembly.Load("TallaLor.Installer.Maintenance").GetType("TallaLor.Installer.Maintenance.ProductMaintenance", true)!;
-        try { maintenance.GetMethod("InstallCompleted", BindingFlags.Public | BindingFlags.Static)!.Invoke(null, [session]); }
-        catch (TargetInvocationException exception) when (exception.InnerException is not null) { ExceptionDispatchInfo.Capture(exception.InnerException).Throw(); }
+        TallaLor.Installer.Migration.MigrationTree.Invoke(() => maintenance.GetMethod("InstallCompleted", BindingFlags.Public | BindingFlags.Static)!.Invoke(null, [session]));
     }
 
     /// <summary>Room for what registration writes: the embedded uninstaller and a product record of at most 16 MiB.</summary>
