@@ -25,7 +25,7 @@ internal static class RemovalFile
     public static void Delete(SafeFileHandle handle, Action delete)
     {
         var attributes = File.GetAttributes(handle);
-        if ((attributes & FileAttributes.ReadOnly) != 0) File.SetAttributes(handle, attributes & ~FileAttributes.ReadOnly);
+        if ((attributes & FileAttributes.ReadOnly) != 0) File.SetAttributes(handle, attributes == FileAttributes.ReadOnly ? FileAttributes.Normal : attributes & ~FileAttributes.ReadOnly);
         delete();
     }
 }
