@@ -1,5 +1,6 @@
 using TallaLor.Engine.Core.Protocol;
 using TallaLor.Engine.Desktop;
+using TallaLor.Engine.Installation;
 using TallaLor.Engine.Windows;
 using TallaLor.Installer;
 
@@ -57,6 +58,7 @@ public sealed class DesktopTests : IDisposable
         {
             (new InstallerEngineException(ErrorCode.InsufficientSpace), "InsufficientSpace"),
             (new RuntimeSetupException("runtimeCheckFailed"), "runtimeCheckFailed"),
+            (new TransferException("ab", new HttpRequestException()), "NetworkFailed"),
             (new UnauthorizedAccessException(), "destinationAccessDenied"),
             (new InvalidOperationException(), "unexpected"),
         };
@@ -112,7 +114,7 @@ public sealed class DesktopTests : IDisposable
         var broken = Path.Combine(folder, "broken.json");
         var defaults = new UserSettings(Path.Combine(folder, "missing.json")).Load();
         Assert.Equal((4, @"C:\Games\Age of Ymir", true), (defaults.Concurrency, defaults.Destination, defaults.CreateShortcut));
-        foreach (var content in new[] { "{", "null", "{\"Culture\":\"en\",\"Concurrency\":9,\"Destination\":\"x\"}", "{\"Concurrency\":4}" })
+        foreach (var content in new[] { "{", "null", "{\"Culture\":\"en\",\"Concurrency\":2,\"Destination\":\"x\"}", "{\"Concurrency\":4}" })
         {
             File.WriteAllText(broken, content);
             Assert.Equal(defaults, new UserSettings(broken).Load());

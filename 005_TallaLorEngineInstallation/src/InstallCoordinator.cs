@@ -135,12 +135,12 @@ public sealed class InstallCoordinator
     /// </summary>
     private sealed class DirectProgress<T>(Action<T> action):IProgress<T>{public void Report(T value)=>action(value);}
     /// <summary>
-    /// A file whose length or hash doesn't match is just left out of the set. Only read or access
-    /// errors throw.
+    /// A file that is missing, or whose length or hash doesn't match, is just left out of the set.
+    /// Only other read or access errors throw.
     /// </summary>
     private static async Task<HashSet<string>> VerifyFiles(ReleaseManifest manifest,IDestinationWriter writer,IProgress<TransferProgress>? progress,CancellationToken ct){var verified=new HashSet<string>(StringComparer.Ordinal);foreach(var f in manifest.Files){ct.ThrowIfCancellationRequested();progress?.Report(new TransferProgress("verify",0,f.Length,f.Path));
         try{using var stream=writer.OpenRead(f.Path);if(stream.Length!=f.Length)continue;using var sha=IncrementalHash.CreateHash(HashAlgorithmName.SHA256);var b=new byte[Cryptography.CopyBufferSize];long done=0;while(true){var n=await stream.ReadAsync(b,0,b.Length,ct);if(n==0)break;sha.AppendData(b,0,n);done+=n;progress?.Report(new TransferProgress("verify",done,f.Length,f.Path));}
-        if(Runtime.ToHexString(sha.GetHashAndReset()).ToLowerInvariant()==f.Sha256)verified.Add(f.Path);}catch(ChecksumMismatchException ex){throw new InstallerEngineException(ErrorCode.VerificationFailure,innerException:ex);}catch(IOException ex){throw new InstallerEngineException(ErrorCode.DestinationFailure,innerException:ex);}catch(UnauthorizedAccessException ex){throw new InstallerEngineException(ErrorCode.DestinationFailure,innerException:ex);}}
+        if(Runtime.ToHexString(sha.GetHashAndReset()).ToLowerInvariant()==f.Sha256)verified.Add(f.Path);}catch(InstallerEngineException ex) when(ex.InnerException is System.ComponentModel.Win32Exception{NativeErrorCode:2 or 3}){}catch(ChecksumMismatchException ex){throw new InstallerEngineException(ErrorCode.VerificationFailure,innerException:ex);}catch(IOException ex){throw new InstallerEngineException(ErrorCode.DestinationFailure,innerException:ex);}catch(UnauthorizedAccessException ex){throw new InstallerEngineException(ErrorCode.DestinationFailure,innerException:ex);}}
         return verified;
     }
     public Task RunAsync(string destination,int concurrency,IProgress<TransferProgress>? progress,CancellationToken ct)=>MigrationEntry.Run(_resolver,_downloader,_assembler,RunFreshAsync,destination,concurrency,progress,ct);

@@ -2,6 +2,7 @@ using System.ComponentModel;
 using System.Diagnostics;
 using System.Globalization;
 using TallaLor.Engine.Core.Protocol;
+using TallaLor.Engine.Installation;
 using TallaLor.Engine.Windows;
 using TallaLor.Installer;
 
@@ -122,7 +123,6 @@ public sealed class InstallerViewModel : INotifyPropertyChanged
         cancel?.Dispose();
         cancel = new CancellationTokenSource();
         var token = cancel.Token;
-        errorKey = null;
         speed = 0;
         sampleTime = 0;
         State = InstallerState.Checking;
@@ -134,6 +134,7 @@ public sealed class InstallerViewModel : INotifyPropertyChanged
                 State = previous;
                 return;
             }
+            errorKey = null;
             await TransferPerformance.Run(runSession, Destination, concurrency, new SessionProgress(Report, SynchronizationContext.Current), token);
             percent = 100;
             State = InstallerState.Completed;
@@ -151,6 +152,7 @@ public sealed class InstallerViewModel : INotifyPropertyChanged
             {
                 InstallerEngineException engine => engine.Code.ToString(),
                 RuntimeSetupException runtime => runtime.MessageKey,
+                TransferException => nameof(ErrorCode.NetworkFailed),
                 UnauthorizedAccessException => "destinationAccessDenied",
                 _ => "unexpected"
             };

@@ -41,14 +41,14 @@ public sealed class UserSettings
     }
 
     /// <summary>
-    /// A missing, unreadable or damaged file, or values Save would refuse, give the defaults.
+    /// A missing, unreadable or damaged file, or a concurrency other than the one downloads run with, give the defaults.
     /// </summary>
     public Preferences Load()
     {
         try
         {
             var value = JsonSerializer.Deserialize<Preferences>(File.ReadAllBytes(file));
-            if (value is { Culture: not null, Destination: not null, Concurrency: >= 1 and <= 4 }) return value;
+            if (value is { Culture: not null, Destination: not null, Concurrency: DownloadConcurrency }) return value;
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or JsonException) { }
         return Default();
