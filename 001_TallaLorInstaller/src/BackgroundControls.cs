@@ -132,7 +132,7 @@ internal sealed partial class BackgroundControls
     internal void Select(string key){if(!ChoiceAllowed||!Valid(key))return;saved=key;try{WritePreferences(key);}catch(IOException){}catch(UnauthorizedAccessException){}Hide();Branding.Refresh(owner);}
     internal void UpdateDesign()
     {
-        button.IsEnabled=ChoiceAllowed;button.ToolTip=T(ChoiceAllowed?"backgrounds":"backgroundManaged");
+        button.IsEnabled=ChoiceAllowed;button.ToolTip=T(ChoiceAllowed?"backgrounds":"backgroundManaged");ToolTipService.SetShowOnDisabled(button,true);
         AutomationProperties.SetName(button,T("backgrounds"));title.Text=T("backgrounds");
         ((TextBlock)((StackPanel)done.Content).Children[1]).Text=T("done");AutomationProperties.SetName(done,T("done"));
         // Label keys capitalise the first letter of the tile key, so a key "dusk" reads

@@ -181,10 +181,11 @@ internal sealed class InstallerAppearance {
     void UpdateLabel() {
         string culture = T(Light ? "darkMode" : "lightMode");
         glyph.Text = Light ? "\uF186" : "\uF185";
-        // When the design forbids choosing, the toggle stays visible but disabled, and its tooltip
-        // explains that the theme is managed.
+        // When the design forbids choosing, the toggle stays visible but disabled, and its tooltip,
+        // shown on the disabled toggle too, explains that the theme is managed.
         toggle.IsEnabled = InstallerDesign.Current.Flag("allow_color_mode_choice");
         toggle.ToolTip = toggle.IsEnabled ? culture : T("themeManaged");
+        ToolTipService.SetShowOnDisabled(toggle, true);
         AutomationProperties.SetName(toggle, culture);
     }
     internal void Refresh() {

@@ -164,10 +164,12 @@ internal sealed partial class InstallerStudioConnection : IDisposable {
         var descriptor = InstallerDesign.Connection;
         var baseUri = descriptor.GetProperty("baseUri").GetString();
         // When disabled, unconfigured or rendering a preview, the client and token are disposed at
-        // once and origin stays null, which makes Tick return immediately.
+        // once, the connection counts as closed so Dispose has nothing left to release, and origin
+        // stays null, which makes Tick return immediately.
         if (!Enabled || baseUri == "" || Environment.GetCommandLineArgs().Contains("--render-preview")) {
             client.Dispose();
             stop.Dispose();
+            closed = true;
             return;
         }
         this.origin = ValidateOrigin(baseUri!, descriptor.GetProperty("preview").GetBoolean());
