@@ -308,12 +308,12 @@ public static class UninstallHost
             {
                 using Process parent = Process.GetProcessById(parentId);
                 // The start-time ticks must match as well as the id, so a new process that reused
-                // the same id is not mistaken for the parent. The parent gets up to 15 seconds to
-                // exit and release the installed copy.
-                if (parent.StartTime.ToUniversalTime().Ticks != parentStart || !parent.WaitForExit(15000))
+                // the same id is not mistaken for the parent, which has then already exited. The
+                // parent gets up to 15 seconds to exit and release the installed copy.
+                if (parent.StartTime.ToUniversalTime().Ticks == parentStart && !parent.WaitForExit(15000))
                     throw new IOException("The original uninstall process has not closed.");
             }
-            catch (ArgumentException)
+            catch (Exception exception) when (exception is ArgumentException or InvalidOperationException)
             {
             }
             return ShowRemoval(originalRoot, product, key);
