@@ -1,6 +1,6 @@
-using TallaLor.Installer.Compatibility;
 using System;
 using System.IO;
+using System.Security.Cryptography;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
@@ -21,7 +21,7 @@ namespace TallaLor.Installer
         private bool closed, failed;
         private readonly bool studioMedia;
         private readonly bool preview =
-            Runtime.Contains(Environment.GetCommandLineArgs(), "--render-preview");
+            Environment.GetCommandLineArgs().Contains("--render-preview");
         internal static string CacheDirectory = Path.Combine(Environment.GetFolderPath(
             Environment.SpecialFolder.LocalApplicationData), "Age of Ymir Installer", "media");
 
@@ -111,7 +111,7 @@ namespace TallaLor.Installer
             path = Path.Combine(CacheDirectory, sha256 + ".mp4");
             if (File.Exists(path))
                 using (FileStream input = File.OpenRead(path))
-                    if (Runtime.ToHexString(Cryptography.HashData(input)).ToLowerInvariant() == sha256) return path;
+                    if (Convert.ToHexString(SHA256.HashData(input)).ToLowerInvariant() == sha256) return path;
             string partial = path + "." + Guid.NewGuid().ToString("N") + ".pending";
             try
             {
@@ -119,9 +119,9 @@ namespace TallaLor.Installer
                     "TallaLor.Installer.Backgrounds." + theme + ".mp4"))
                 using (var destination = File.Create(partial)) source.CopyTo(destination);
                 using (FileStream candidate = File.OpenRead(partial))
-                    if (Runtime.ToHexString(Cryptography.HashData(candidate)).ToLowerInvariant() != sha256)
+                    if (Convert.ToHexString(SHA256.HashData(candidate)).ToLowerInvariant() != sha256)
                         throw new IOException("Bundled background video identity mismatch.");
-                Runtime.Move(partial, path, true);
+                File.Move(partial, path, true);
             }
             finally
             {

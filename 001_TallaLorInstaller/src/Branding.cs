@@ -19,7 +19,7 @@ public static class Branding
     private static readonly ConditionalWeakTable<Window, Action> refreshers = new();
 
     public static bool ShouldOpenLauncher() =>
-        Runtime.AllowAutomaticLaunch() && !Runtime.Contains(Environment.GetCommandLineArgs(), "--render-preview", StringComparer.Ordinal);
+        Runtime.AllowAutomaticLaunch() && !Environment.GetCommandLineArgs().Contains("--render-preview", StringComparer.Ordinal);
 
     internal static void Refresh(Window window)
     {
@@ -102,7 +102,7 @@ public static class Branding
             int index = y * stride + x * 4;
             // Red at 45 or below gives 0 and red at 90 or above gives 1. For example, red 67.5
             // gives 0.5.
-            double amber = Runtime.Clamp((bytes[index + 2] - 45) / 45.0, 0, 1);
+            double amber = Math.Clamp((bytes[index + 2] - 45) / 45.0, 0, 1);
             // Alpha fades to 0 within 6% of the width at each side. For a 512-wide source that is
             // about 30.7 px, so x = 15 gives roughly 0.49.
             var horizontalFade = Math.Min(1, Math.Min(x / (width * 0.06),

@@ -382,13 +382,13 @@ internal sealed class InstallerAppearance {
         if (((FrameworkTemplate)button.Template).FindName("ShineOffset", button)
             is TranslateTransform offset) {
             var animation = new DoubleAnimationUsingKeyFrames {
-                Duration = Compatibility.Runtime.FromMilliseconds(600),
+                Duration = TimeSpan.FromMilliseconds(600),
                 FillBehavior = FillBehavior.Stop
             };
             animation.KeyFrames.Add(new DiscreteDoubleKeyFrame(-1.4,
                 KeyTime.FromTimeSpan(TimeSpan.Zero)));
             animation.KeyFrames.Add(new SplineDoubleKeyFrame(1.5,
-                KeyTime.FromTimeSpan(Compatibility.Runtime.FromMilliseconds(600)),
+                KeyTime.FromTimeSpan(TimeSpan.FromMilliseconds(600)),
                 new KeySpline(0.2, 0.7, 0.2, 1)));
             offset.BeginAnimation(TranslateTransform.XProperty, animation);
         }

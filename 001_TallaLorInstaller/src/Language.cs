@@ -1,4 +1,3 @@
-using TallaLor.Installer.Compatibility;
 using System;
 using System.IO;
 using System.Text.Json;
@@ -85,12 +84,12 @@ namespace TallaLor.Installer
                 if (text.Equals(language.Culture, StringComparison.OrdinalIgnoreCase) ||
                     text.Equals(language.SiteCode.Replace('_', '-'), StringComparison.OrdinalIgnoreCase))
                     return language.Culture;
-            string prefix = Runtime.Split(text, '-')[0];
+            string prefix = text.Split('-')[0];
             // "tl" is mapped to "fil-PH" before the prefix search, which compares the "tl" prefix
             // against listed cultures and would not reach a "fil" culture.
             if (prefix.Equals("tl", StringComparison.OrdinalIgnoreCase)) return "fil-PH";
             return Languages.FirstOrDefault(language =>
-                Runtime.Split(language.Culture, '-')[0].Equals(prefix, StringComparison.OrdinalIgnoreCase))
+                language.Culture.Split('-')[0].Equals(prefix, StringComparison.OrdinalIgnoreCase))
                 ?.Culture ?? "en";
         }
 
@@ -105,7 +104,7 @@ namespace TallaLor.Installer
         public static IReadOnlyDictionary<string, string> Resources(string culture)
         {
             string normalized = NormalizeCulture(culture);
-            var resources = Runtime.Dictionary(catalogs[normalized]);
+            var resources = new Dictionary<string, string>(catalogs[normalized]);
             // Apply the design's translations on top of the engine catalogue.
             // Empty values are ignored so the base text stays.
             InstallerDesign design = InstallerDesign.Current;

@@ -8,7 +8,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Interop;
 using System.Windows.Threading;
-using TallaLor.Installer.Compatibility;
 
 namespace TallaLor.Installer;
 
@@ -50,7 +49,7 @@ public static class LauncherHandoff
             throw new InvalidOperationException("Installer window is unavailable.");
         }
         installer.Dispatcher.VerifyAccess();
-        _ = WatchAsync(installer, process, Runtime.FromSeconds(30));
+        _ = WatchAsync(installer, process, TimeSpan.FromSeconds(30));
     }
 
     internal static IntPtr FindLauncherWindow(int processId, IntPtr installerHandle)
@@ -125,7 +124,7 @@ public static class LauncherHandoff
                 }
                 // Example: first seen at 1.2 s, the installer closes on the first check at or
                 // after 1.7 s.
-                if (timer.Elapsed - visibleSince < Runtime.FromMilliseconds(500)) continue;
+                if (timer.Elapsed - visibleSince < TimeSpan.FromMilliseconds(500)) continue;
                 await installer.Dispatcher.InvokeAsync(
                     () => { if (!cancellation.IsCancellationRequested) installer.Close(); },
                     DispatcherPriority.Background,

@@ -13,7 +13,6 @@ using System.Windows.Media.Animation;
 using System.Windows.Media.Imaging;
 using System.Windows.Shapes;
 using Path = System.Windows.Shapes.Path;
-using TallaLor.Installer.Compatibility;
 
 namespace TallaLor.Installer
 {
@@ -348,7 +347,7 @@ namespace TallaLor.Installer
             {
                 // Pulses the glow between 65% and 100% of its set opacity. With glow 11: .0715 to
                 // .11 over 3 s, reversing.
-                glowEllipse.BeginAnimation(OpacityProperty, PacedLogo(new DoubleAnimation(logo.glow * .0065, logo.glow / 100.0, Runtime.FromSeconds(3)) { AutoReverse = true, RepeatBehavior = RepeatBehavior.Forever }));
+                glowEllipse.BeginAnimation(OpacityProperty, PacedLogo(new DoubleAnimation(logo.glow * .0065, logo.glow / 100.0, TimeSpan.FromSeconds(3)) { AutoReverse = true, RepeatBehavior = RepeatBehavior.Forever }));
             }
             var backLogo = HeroRingLogo(logo);
             if (LogoFlag(logo, "hero_ring_enabled") && backLogo != null)
@@ -867,7 +866,7 @@ namespace TallaLor.Installer
                 {
                     // The outer ring turns clockwise in 24 s and the inner ring counter-clockwise
                     // in 29 s.
-                    rings[index].BeginAnimation(RotateTransform.AngleProperty, PacedLogo(new DoubleAnimation(0, index == 0 ? 360 : -360, Runtime.FromSeconds(index == 0 ? 24 : 29)) { RepeatBehavior = RepeatBehavior.Forever }));
+                    rings[index].BeginAnimation(RotateTransform.AngleProperty, PacedLogo(new DoubleAnimation(0, index == 0 ? 360 : -360, TimeSpan.FromSeconds(index == 0 ? 24 : 29)) { RepeatBehavior = RepeatBehavior.Forever }));
                 }
             }
             var result = new Viewbox { Stretch = Stretch.Uniform };

@@ -1,9 +1,9 @@
-using TallaLor.Installer.Compatibility;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.IO;
 using System.Linq;
+using System.Security.Cryptography;
 using System.Text;
 using System.Windows;
 using System.Windows.Automation;
@@ -57,7 +57,7 @@ namespace TallaLor.Installer
                 Directory.CreateDirectory(folder);
                 string path = Path.Combine(folder, "audio.json.pending");
                 File.WriteAllText(path, text);
-                Runtime.Move(path, Path.Combine(folder, "audio.json"), true);
+                File.Move(path, Path.Combine(folder, "audio.json"), true);
             };
             var design = InstallerDesign.Current;
             bgm = design.Flag("bgm_default");
@@ -69,7 +69,7 @@ namespace TallaLor.Installer
             Load();
             // The timer polls the player position twice a second, and only redraws while the menu
             // is open.
-            timer = new DispatcherTimer(DispatcherPriority.Background) { Interval = Runtime.FromMilliseconds(500) };
+            timer = new DispatcherTimer(DispatcherPriority.Background) { Interval = TimeSpan.FromMilliseconds(500) };
             timer.Tick += delegate
             {
                 if (ready && player is not null) position = player.Position.TotalSeconds;
@@ -441,7 +441,7 @@ namespace TallaLor.Installer
                     using var stream = File.OpenRead(path);
                     // The hash comparison is lowercase hex against MusicHash, so the casing of the
                     // hex helper does not matter.
-                    reuse = Runtime.ToHexString(Cryptography.HashData(stream)).ToLowerInvariant() == MusicHash;
+                    reuse = Convert.ToHexString(SHA256.HashData(stream)).ToLowerInvariant() == MusicHash;
                 }
                 if (!reuse)
                 {
@@ -454,11 +454,11 @@ namespace TallaLor.Installer
                     string pending = path + "." + Guid.NewGuid().ToString("N") + ".pending";
                     using (var output = File.Create(pending)) source.CopyTo(output);
                     using (var stream = File.OpenRead(pending))
-                        if (Runtime.ToHexString(Cryptography.HashData(stream)).ToLowerInvariant() != MusicHash)
+                        if (Convert.ToHexString(SHA256.HashData(stream)).ToLowerInvariant() != MusicHash)
                             throw new IOException("Bundled music identity mismatch");
                     // The move overwrites, replacing a cached file that failed the size or hash
                     // check.
-                    Runtime.Move(pending, path, true);
+                    File.Move(pending, path, true);
                 }
                 player?.Close();
                 // The local "current" is captured so that events from a player replaced by a later
@@ -513,7 +513,7 @@ namespace TallaLor.Installer
             {
                 if (operation == "music-play") player.Play();
                 else if (operation == "music-pause") player.Pause();
-                else if (operation == "music-volume") player.Volume = Runtime.Clamp(value, 0, 1);
+                else if (operation == "music-volume") player.Volume = Math.Clamp(value, 0, 1);
                 else if (operation == "music-seek") player.Position = TimeSpan.FromSeconds(Math.Max(0, value));
             }
             catch (Exception) { ready = loading = false; failed = true; timer.Stop(); }
@@ -646,7 +646,7 @@ namespace TallaLor.Installer
                 double start = root.GetProperty("position").GetDouble();
                 // All values are checked before any is assigned, so a partly invalid file never
                 // applies half its settings.
-                if (level < 0 || level > 100 || !Runtime.IsFinite(start) || start < 0 || start >= 86400) return;
+                if (level < 0 || level > 100 || !double.IsFinite(start) || start < 0 || start >= 86400) return;
                 bgm = value;
                 sfx = voice;
                 volume = level;

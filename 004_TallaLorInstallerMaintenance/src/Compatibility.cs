@@ -3,7 +3,7 @@ using TallaLor.Engine.Installer;
 
 namespace TallaLor.Installer.Compatibility;
 
-internal static partial class Runtime
+internal static class Runtime
 {
     /// <summary>The installer program's assembly, which embeds the uninstaller that registration writes.</summary>
     public static Assembly InstallerApplication() => typeof(MainWindow).Assembly;

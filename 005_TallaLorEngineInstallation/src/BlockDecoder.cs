@@ -6,7 +6,6 @@ using System.Security.Cryptography;
 using System.Threading;
 using System.Threading.Tasks;
 using TallaLor.Engine.Core.Protocol;
-using TallaLor.Installer.Compatibility;
 namespace TallaLor.Engine.Installation;
 
 public static class BlockDecoder
@@ -28,10 +27,10 @@ public static class BlockDecoder
 		{
 			while (storedRead < block.StoredLength)
 			{
-				int count = await Runtime.ReadAsync(stored, input.AsMemory(0, (int)Math.Min(input.Length, block.StoredLength - storedRead)), ct);
+				int count = await stored.ReadAsync(input.AsMemory(0, (int)Math.Min(input.Length, block.StoredLength - storedRead)), ct);
 				if (count == 0) Fail();
 				objectHash.AppendData(input, 0, count); rawHash.AppendData(input, 0, count);
-				storedRead += count; rawRead += count; await Runtime.WriteAsync(destination, input.AsMemory(0, count), ct);
+				storedRead += count; rawRead += count; await destination.WriteAsync(input.AsMemory(0, count), ct);
 			}
 		}
 		else
@@ -48,7 +47,7 @@ public static class BlockDecoder
 					if (storedRead >= block.StoredLength || length == input.Length) Fail();
 					// Unconsumed input is moved to the front so the next read appends after it.
 					if (length > 0) Buffer.BlockCopy(input, start, input, 0, length); start = 0;
-					int count = await Runtime.ReadAsync(stored, input.AsMemory(length, (int)Math.Min(input.Length - length, block.StoredLength - storedRead)), ct);
+					int count = await stored.ReadAsync(input.AsMemory(length, (int)Math.Min(input.Length - length, block.StoredLength - storedRead)), ct);
 					if (count == 0) Fail();
 					objectHash.AppendData(input, length, count); length += count; storedRead += count;
 				}
@@ -58,7 +57,7 @@ public static class BlockDecoder
 				int outputCount = (int)Math.Min(output.Length, Math.Max(remaining, 1));
 				var status = brotli.Decompress(input.AsSpan(start, length), output.AsSpan(0, outputCount), out int consumed, out int produced);
 				start += consumed; length -= consumed; inputRead += consumed; if (produced > remaining) Fail();
-				if (produced > 0) { rawHash.AppendData(output, 0, produced); rawRead += produced; await Runtime.WriteAsync(destination, output.AsMemory(0, produced), ct); }
+				if (produced > 0) { rawHash.AppendData(output, 0, produced); rawRead += produced; await destination.WriteAsync(output.AsMemory(0, produced), ct); }
 				if (status == OperationStatus.Done) { if (inputRead != block.StoredLength || rawRead != block.RawLength) Fail(); break; }
 				// DestinationTooSmall with no progress would spin forever, so it is treated as
 				// corrupt data.
@@ -68,7 +67,7 @@ public static class BlockDecoder
 		}
 		// A further readable byte means the stored stream is longer than declared; digests are
 		// compared in lower-case hex.
-		if (await Runtime.ReadAsync(stored, input.AsMemory(0, 1), ct) != 0 || storedRead != block.StoredLength || rawRead != block.RawLength || Runtime.ToHexString(objectHash.GetHashAndReset()).ToLowerInvariant() != block.ObjectSha256 || Runtime.ToHexString(rawHash.GetHashAndReset()).ToLowerInvariant() != block.RawSha256) Fail();
+		if (await stored.ReadAsync(input.AsMemory(0, 1), ct) != 0 || storedRead != block.StoredLength || rawRead != block.RawLength || Convert.ToHexString(objectHash.GetHashAndReset()).ToLowerInvariant() != block.ObjectSha256 || Convert.ToHexString(rawHash.GetHashAndReset()).ToLowerInvariant() != block.RawSha256) Fail();
 	}
-	internal static string Hex(byte[] bytes) => Runtime.ToHexString(bytes).ToLowerInvariant();
+	internal static string Hex(byte[] bytes) => Convert.ToHexString(bytes).ToLowerInvariant();
 }

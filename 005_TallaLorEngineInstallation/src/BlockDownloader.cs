@@ -3,11 +3,11 @@ using System.IO;
 using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
+using System.Security.Cryptography;
 using System.Threading;
 using System.Threading.Tasks;
 using TallaLor.Engine.Core.Protocol;
 using TallaLor.Engine.Windows;
-using TallaLor.Installer.Compatibility;
 namespace TallaLor.Engine.Installation;
 
 public sealed class BlockDownloader
@@ -70,9 +70,9 @@ public sealed class BlockDownloader
 						// The inactivity timer covers one read and one write, and is disarmed
 						// after each successful chunk.
 						timeout.CancelAfter(idle);
-						int n = await Runtime.ReadAsync(body, bytes.AsMemory(0, (int)Math.Min(bytes.Length, block.StoredLength - total)), token);
+						int n = await body.ReadAsync(bytes.AsMemory(0, (int)Math.Min(bytes.Length, block.StoredLength - total)), token);
 						if (n == 0) throw new EndOfStreamException();
-						await Runtime.WriteAsync(writer, bytes.AsMemory(0, n), token); timeout.CancelAfter(Timeout.InfiniteTimeSpan); total += n; progress?.Report(new TransferProgress("download", total, block.StoredLength));
+						await writer.WriteAsync(bytes.AsMemory(0, n), token); timeout.CancelAfter(Timeout.InfiniteTimeSpan); total += n; progress?.Report(new TransferProgress("download", total, block.StoredLength));
 					}
 				// The finished file is rehashed from disk; a mismatch is a hard failure and is not
 				// retried.
@@ -89,7 +89,7 @@ public sealed class BlockDownloader
 			// Five attempts in total; without a server-suggested wait the delay doubles from 1
 			// second up to 8 seconds.
 			if (attempt >= 4) break;
-			await Runtime.Delay(wait == TimeSpan.Zero ? Runtime.FromSeconds(1L << attempt) : wait, ct); attempt++;
+			await Task.Delay(wait == TimeSpan.Zero ? TimeSpan.FromSeconds(1L << attempt) : wait, ct); attempt++;
 		}
 		throw new TransferException(block.ObjectSha256, failure ?? new InvalidOperationException());
 	}
@@ -103,14 +103,14 @@ public sealed class BlockDownloader
 	{
 		if (!cache.Exists(name)) return false;
 		using Stream input = cache.Open(name, FileMode.Open, FileAccess.Read);
-		return input.Length == block.StoredLength && Runtime.ToHexString(await Cryptography.HashDataAsync(input, ct)).ToLowerInvariant() == block.ObjectSha256;
+		return input.Length == block.StoredLength && Convert.ToHexString(await SHA256.HashDataAsync(input, ct)).ToLowerInvariant() == block.ObjectSha256;
 	}
 	private static TimeSpan RetryWait(HttpResponseMessage response, int attempt)
 	{
 		System.Net.Http.Headers.RetryConditionHeaderValue? retryAfter = response.Headers.RetryAfter;
 		// Prefers Retry-After as a delta, then as a date, otherwise attempt+1 seconds; the result
 		// is clamped to 0-30 seconds.
-		TimeSpan wait = retryAfter?.Delta ?? (retryAfter?.Date is DateTimeOffset date ? date - DateTimeOffset.UtcNow : Runtime.FromSeconds(attempt + 1));
-		return TimeSpan.FromSeconds(Runtime.Clamp(wait.TotalSeconds, 0, 30));
+		TimeSpan wait = retryAfter?.Delta ?? (retryAfter?.Date is DateTimeOffset date ? date - DateTimeOffset.UtcNow : TimeSpan.FromSeconds(attempt + 1));
+		return TimeSpan.FromSeconds(Math.Clamp(wait.TotalSeconds, 0, 30));
 	}
 }

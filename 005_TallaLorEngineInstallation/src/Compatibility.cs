@@ -6,7 +6,7 @@ using TallaLor.Engine.Windows;
 
 namespace TallaLor.Installer.Compatibility;
 
-internal static partial class Runtime
+internal static class Runtime
 {
     /// <summary>Paths already appended to each open destination's file checkpoint.</summary>
     private static readonly ConditionalWeakTable<IDestinationWriter, HashSet<string>> checkpoints = new();
@@ -55,4 +55,10 @@ internal static partial class Runtime
             ?? throw new InvalidDataException("Uninstaller is unavailable.");
         return uninstaller.Length + 16 * 1024 * 1024;
     }
+}
+
+/// <summary>The read buffer of the installed-file check, the size that Stream.CopyTo uses.</summary>
+internal static class Cryptography
+{
+    public const int CopyBufferSize = 81920;
 }

@@ -4,7 +4,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using TallaLor.Engine.Core.Protocol;
 using TallaLor.Engine.Windows;
-using TallaLor.Installer.Compatibility;
 namespace TallaLor.Engine.Installation;
 
 public sealed class FileAssembler
@@ -32,7 +31,7 @@ public sealed class FileAssembler
 		}
 		// Each block is already verified, but this also catches wrong block order or a file entry
 		// whose blocks do not add up.
-		if (written != file.Length || Runtime.ToHexString(hash.GetHashAndReset()).ToLowerInvariant() != file.Sha256)
+		if (written != file.Length || Convert.ToHexString(hash.GetHashAndReset()).ToLowerInvariant() != file.Sha256)
 			throw new InstallerEngineException(ErrorCode.CorruptBlock, file.Path);
 		// Cancellation is honoured up to the commit; after this point the staged file replaces the
 		// target.

@@ -3,14 +3,13 @@ using System.IO;
 using System.Security.Cryptography;
 using System.Threading;
 using System.Threading.Tasks;
-using TallaLor.Installer.Compatibility;
 namespace TallaLor.Engine.Installation;
 
 /// <summary>
 /// Write-only pass-through that hashes and counts every byte written, so the file digest matches
 /// exactly what reached the inner stream.
 /// </summary>
-public sealed class HashingWriteStream : Stream, IMemoryWriteStream
+public sealed class HashingWriteStream : Stream
 {
 	private readonly Stream inner;
 	private readonly IncrementalHash hash;
@@ -28,27 +27,27 @@ public sealed class HashingWriteStream : Stream, IMemoryWriteStream
 	/// Array writes route through the span path so every write is hashed and counted once.
 	/// </summary>
 	public override void Write(byte[] buffer, int offset, int count)
-		=> Runtime.Write(this, buffer.AsSpan(offset, count));
+		=> Write(buffer.AsSpan(offset, count));
 
-	public void Write(ReadOnlySpan<byte> buffer)
+	public override void Write(ReadOnlySpan<byte> buffer)
 	{
 		// Bytes are hashed only after the inner write returns, so a failed write does not enter
 		// the digest.
-		Runtime.Write(inner, buffer);
-		Cryptography.AppendData(hash, buffer);
+		inner.Write(buffer);
+		hash.AppendData(buffer);
 		// Checked so an overflowing byte count throws instead of wrapping.
 		checked { WrittenBytes += buffer.Length; }
 	}
 
-	public async ValueTask WriteAsync(ReadOnlyMemory<byte> buffer, CancellationToken ct = default)
+	public override async ValueTask WriteAsync(ReadOnlyMemory<byte> buffer, CancellationToken ct = default)
 	{
-		await Runtime.WriteAsync(inner, buffer, ct);
-		Cryptography.AppendData(hash, buffer.Span);
+		await inner.WriteAsync(buffer, ct);
+		hash.AppendData(buffer.Span);
 		checked { WrittenBytes += buffer.Length; }
 	}
 
 	public override Task WriteAsync(byte[] buffer, int offset, int count, CancellationToken ct)
-		=> Runtime.WriteAsync(this, buffer.AsMemory(offset, count), ct).AsTask();
+		=> WriteAsync(buffer.AsMemory(offset, count), ct).AsTask();
 
 	public override int Read(byte[] buffer, int offset, int count) => throw new NotSupportedException();
 	public override long Seek(long offset, SeekOrigin origin) => throw new NotSupportedException();

@@ -4,7 +4,6 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Threading;
 using TallaLor.Engine.Core.Protocol;
-using TallaLor.Installer.Compatibility;
 namespace TallaLor.Engine.Installation;
 
 public static class HttpTransport
@@ -13,7 +12,7 @@ public static class HttpTransport
 	{
 		// Redirects and transparent decompression are off so responses reach the caller as sent
 		// and stored bytes hash exactly.
-		var client = new HttpClient(new LegacyHttpHandler { AllowAutoRedirect = false, AutomaticDecompression = DecompressionMethods.None, ConnectTimeout = Runtime.FromSeconds(15) });
+		var client = new HttpClient(new SocketsHttpHandler { AllowAutoRedirect = false, AutomaticDecompression = DecompressionMethods.None, ConnectTimeout = TimeSpan.FromSeconds(15) });
 		// No overall request timeout; large bodies are bounded by the downloader's inactivity
 		// timeout instead.
 		client.Timeout = Timeout.InfiniteTimeSpan; return client;

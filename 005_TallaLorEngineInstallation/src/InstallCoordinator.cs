@@ -64,7 +64,7 @@ public sealed class InstallCoordinator
             // A cached block counts only if both its length and its SHA-256 match. Otherwise it is
             // deleted so the download starts clean.
             if (blockCache.Exists(finalName))
-            { using (var s=blockCache.Open(finalName,FileMode.Open,FileAccess.Read)) if(s.Length==b.StoredLength && Runtime.ToHexString(await Cryptography.HashDataAsync(s,ct)).ToLowerInvariant()==b.ObjectSha256) verifiedBlocks.Add(b.ObjectSha256); if(!verifiedBlocks.Contains(b.ObjectSha256)) blockCache.Delete(finalName); }
+            { using (var s=blockCache.Open(finalName,FileMode.Open,FileAccess.Read)) if(s.Length==b.StoredLength && Convert.ToHexString(await SHA256.HashDataAsync(s,ct)).ToLowerInvariant()==b.ObjectSha256) verifiedBlocks.Add(b.ObjectSha256); if(!verifiedBlocks.Contains(b.ObjectSha256)) blockCache.Delete(finalName); }
             // Partial bytes are capped at StoredLength, so an oversized .part file can't push the
             // progress count or the space estimate past the block size.
             if(!verifiedBlocks.Contains(b.ObjectSha256) && blockCache.Exists(partName)) { using var s=blockCache.Open(partName,FileMode.Open,FileAccess.Read); partialBytes[b.ObjectSha256]=Math.Min(s.Length,b.StoredLength); }
@@ -75,7 +75,7 @@ public sealed class InstallCoordinator
         var required=SpacePlanner.RequiredAdditionalBytes(manifest,verifiedBlocks,verifiedFiles,partialBytes);
         if(_checkSpace is not null) _checkSpace(destination,required); else if(writer is SafeDestination sd) SpacePlanner.Check(sd,required); else SpacePlanner.Check(destination,required);
         state=state with { Phase="Downloading", CompletedFiles=verifiedFiles.Order(StringComparer.Ordinal).ToArray()}; _sessions.Save(state);
-        using var runCancel = ct.CreateLinkedTokenSource();
+        using var runCancel = CancellationTokenSource.CreateLinkedTokenSource(ct);
         using var gate=new SemaphoreSlim(concurrency);
         // Progress starts with the bytes already held. For example, one verified 100-byte block
         // plus 40 partial bytes of a 100-byte block start the report at 140 of 200.
@@ -140,7 +140,7 @@ public sealed class InstallCoordinator
     /// </summary>
     private static async Task<HashSet<string>> VerifyFiles(ReleaseManifest manifest,IDestinationWriter writer,IProgress<TransferProgress>? progress,CancellationToken ct){var verified=new HashSet<string>(StringComparer.Ordinal);foreach(var f in manifest.Files){ct.ThrowIfCancellationRequested();progress?.Report(new TransferProgress("verify",0,f.Length,f.Path));
         try{using var stream=writer.OpenRead(f.Path);if(stream.Length!=f.Length)continue;using var sha=IncrementalHash.CreateHash(HashAlgorithmName.SHA256);var b=new byte[Cryptography.CopyBufferSize];long done=0;while(true){var n=await stream.ReadAsync(b,0,b.Length,ct);if(n==0)break;sha.AppendData(b,0,n);done+=n;progress?.Report(new TransferProgress("verify",done,f.Length,f.Path));}
-        if(Runtime.ToHexString(sha.GetHashAndReset()).ToLowerInvariant()==f.Sha256)verified.Add(f.Path);}catch(InstallerEngineException ex) when(ex.InnerException is System.ComponentModel.Win32Exception{NativeErrorCode:2 or 3}){}catch(ChecksumMismatchException ex){throw new InstallerEngineException(ErrorCode.VerificationFailure,innerException:ex);}catch(IOException ex){throw new InstallerEngineException(ErrorCode.DestinationFailure,innerException:ex);}catch(UnauthorizedAccessException ex){throw new InstallerEngineException(ErrorCode.DestinationFailure,innerException:ex);}}
+        if(Convert.ToHexString(sha.GetHashAndReset()).ToLowerInvariant()==f.Sha256)verified.Add(f.Path);}catch(InstallerEngineException ex) when(ex.InnerException is System.ComponentModel.Win32Exception{NativeErrorCode:2 or 3}){}catch(ChecksumMismatchException ex){throw new InstallerEngineException(ErrorCode.VerificationFailure,innerException:ex);}catch(IOException ex){throw new InstallerEngineException(ErrorCode.DestinationFailure,innerException:ex);}catch(UnauthorizedAccessException ex){throw new InstallerEngineException(ErrorCode.DestinationFailure,innerException:ex);}}
         return verified;
     }
     public Task RunAsync(string destination,int concurrency,IProgress<TransferProgress>? progress,CancellationToken ct)=>MigrationEntry.Run(_resolver,_downloader,_assembler,RunFreshAsync,destination,concurrency,progress,ct);

@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
+using System.Security.Cryptography;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
@@ -51,8 +52,8 @@ public sealed class ReleaseResolver
 
     public async Task<PinnedRelease> ResolveAsync(CancellationToken ct)
     {
-        using var deadline = Runtime.CreateLinkedTokenSource(ct);
-        deadline.CancelAfter(Runtime.FromSeconds(30));
+        using var deadline = CancellationTokenSource.CreateLinkedTokenSource(ct);
+        deadline.CancelAfter(TimeSpan.FromSeconds(30));
 
         try
         {
@@ -76,7 +77,7 @@ public sealed class ReleaseResolver
         // did not fetch. The digest is compared as lowercase hex, so the payload's ManifestSha256
         // must be lowercase to match.
         if (bytes.Length > 16 * 1024 * 1024
-            || Runtime.ToHexString(Cryptography.HashData(bytes)).ToLowerInvariant() != payload.ManifestSha256)
+            || Convert.ToHexString(SHA256.HashData(bytes)).ToLowerInvariant() != payload.ManifestSha256)
             throw new InstallerEngineException(ErrorCode.InvalidRelease);
 
         try
@@ -99,14 +100,14 @@ public sealed class ReleaseResolver
             // the limit anyway.
             if (response.Content.Headers.ContentLength > limit)
                 throw new InstallerEngineException(ErrorCode.InvalidRelease);
-            var input = await Runtime.ReadAsStreamAsync(response.Content, ct);
+            var input = await response.Content.ReadAsStreamAsync(ct);
             try
             {
                 using var result = new MemoryStream();
                 var buffer = new byte[64 * 1024];
                 while (true)
                 {
-                    var read = await Runtime.ReadAsync(input, buffer, ct);
+                    var read = await input.ReadAsync(buffer, ct);
                     if (read == 0) break;
                     // The check runs before writing, so the buffer never grows past the limit,
                     // whatever the header said.
@@ -118,7 +119,7 @@ public sealed class ReleaseResolver
             finally
             {
                 if (input != null)
-                    await Runtime.DisposeAsync(input);
+                    await input.DisposeAsync();
             }
         }
         catch (Exception exception) when (exception is HttpRequestException or IOException)
@@ -184,7 +185,7 @@ public sealed partial class SessionStore
     private static PinnedRelease Verify(SignedLatest envelope, LatestPayload payload, byte[] bytes)
     {
         if (bytes.Length > 16 * 1024 * 1024
-            || Runtime.ToHexString(Cryptography.HashData(bytes)).ToLowerInvariant() != payload.ManifestSha256)
+            || Convert.ToHexString(SHA256.HashData(bytes)).ToLowerInvariant() != payload.ManifestSha256)
             throw new InstallerEngineException(ErrorCode.InvalidRelease);
         var manifest = ProtocolJson.Read<ReleaseManifest>(bytes);
         ManifestValidator.Validate(manifest, payload);

@@ -1,4 +1,3 @@
-using TallaLor.Installer.Compatibility;
 
 namespace TallaLor.Engine.Desktop;
 

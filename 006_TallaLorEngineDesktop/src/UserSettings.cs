@@ -2,7 +2,6 @@ using System;
 using System.Globalization;
 using System.IO;
 using System.Text.Json;
-using TallaLor.Installer.Compatibility;
 
 namespace TallaLor.Engine.Desktop;
 
@@ -31,7 +30,7 @@ public sealed class UserSettings
             {
                 Concurrency = 4
             }));
-            Runtime.Move(temp, file, true);
+            File.Move(temp, file, true);
         }
         finally
         {

@@ -4,7 +4,7 @@ using TallaLor.Engine.Core.Protocol;
 
 namespace TallaLor.Installer.Compatibility;
 
-internal static partial class Runtime
+internal static class Runtime
 {
     /// <summary>
     /// Retries a handle-relative rename while another process (an indexer or a virus scanner)

@@ -1,5 +1,4 @@
 using System.Security.Cryptography;
-using TallaLor.Installer.Compatibility;
 
 namespace TallaLor.Engine.Windows;
 
@@ -10,10 +9,10 @@ public static class CredentialTransfer
         using var key = RSA.Create(4096);
         // The private key goes only to the vault and is zeroed after saving; callers receive just
         // the public half.
-        byte[] secret = Cryptography.ExportPkcs8PrivateKey(key);
+        byte[] secret = key.ExportPkcs8PrivateKey();
         try { vault.Save("credential-import", secret); }
-        finally { Cryptography.ZeroMemory(secret); }
-        return Cryptography.ExportSubjectPublicKeyInfoPem(key);
+        finally { CryptographicOperations.ZeroMemory(secret); }
+        return key.ExportSubjectPublicKeyInfoPem();
     }
 
     public static byte[] Decrypt(CredentialVault vault, byte[] envelope)
@@ -25,12 +24,12 @@ public static class CredentialTransfer
         using var key = RSA.Create();
         try
         {
-            Cryptography.ImportPkcs8PrivateKey(key, secret, out var consumed);
+            key.ImportPkcs8PrivateKey(secret, out var consumed);
             // Rejects trailing bytes after the key or a key of another size, so only the pair made
             // by CreatePublicKey is accepted.
             if (consumed != secret.Length || key.KeySize != 4096) throw new CryptographicException();
         }
-        finally { Cryptography.ZeroMemory(secret); }
+        finally { CryptographicOperations.ZeroMemory(secret); }
         return key.Decrypt(envelope, RSAEncryptionPadding.OaepSHA256);
     }
 }

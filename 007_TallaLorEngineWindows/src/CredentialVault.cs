@@ -2,7 +2,6 @@ using System.IO;
 using System.Security.Cryptography;
 using System.Text;
 using TallaLor.Engine.Core.Protocol;
-using TallaLor.Installer.Compatibility;
 
 namespace TallaLor.Engine.Windows;
 
@@ -16,7 +15,7 @@ public sealed class CredentialVault
     {
         // Names are limited to 1 to 64 ASCII letters, digits, '_' or '-', so a name can never
         // reach outside Root.
-        if (string.IsNullOrEmpty(name) || name.Length > 64 || name.Any(c => !(Runtime.IsAsciiLetterOrDigit(c) || c == '_' || c == '-')))
+        if (string.IsNullOrEmpty(name) || name.Length > 64 || name.Any(c => !(char.IsAsciiLetterOrDigit(c) || c == '_' || c == '-')))
         {
             throw new ArgumentException("Invalid vault name.");
         }
@@ -37,12 +36,12 @@ public sealed class CredentialVault
             string temporary = path + "." + Guid.NewGuid().ToString("N") + ".tmp";
             using (var file = new FileStream(temporary, FileMode.CreateNew, FileAccess.Write, FileShare.None))
             {
-                Runtime.Write(file, protectedData);
+                file.Write(protectedData);
                 // Flushing to disk before the move keeps a crash from leaving the final file
                 // empty.
                 file.Flush(true);
             }
-            Runtime.Move(temporary, path, true);
+            File.Move(temporary, path, true);
         }
         catch (Exception ex) when (ex is CryptographicException or IOException or UnauthorizedAccessException)
         {

@@ -1,7 +1,6 @@
 using System.Security.Cryptography;
 using System.Text;
 using TallaLor.Engine.Core.Protocol;
-using TallaLor.Installer.Compatibility;
 
 namespace TallaLor.Engine.Windows;
 
@@ -9,8 +8,8 @@ public sealed class DestinationLease : IAsyncDisposable
 {
     readonly NativeTree tree;
     readonly ManualResetEventSlim release = new();
-    readonly CompletionSource ready = new(TaskCreationOptions.RunContinuationsAsynchronously);
-    readonly CompletionSource stopped = new(TaskCreationOptions.RunContinuationsAsynchronously);
+    readonly TaskCompletionSource ready = new(TaskCreationOptions.RunContinuationsAsynchronously);
+    readonly TaskCompletionSource stopped = new(TaskCreationOptions.RunContinuationsAsynchronously);
 
     DestinationLease(NativeTree tree) { this.tree = tree; }
 
@@ -20,7 +19,7 @@ public sealed class DestinationLease : IAsyncDisposable
         var lease = new DestinationLease(new NativeTree(destination));
         // The mutex name is a hash of the upper-cased canonical root, so differently cased
         // spellings of one folder contend for the same global lock.
-        string name = @"Global\TallaLor.Installer." + Runtime.ToHexString(Cryptography.HashData(Encoding.UTF8.GetBytes(lease.tree.CanonicalRoot.ToUpperInvariant())));
+        string name = @"Global\TallaLor.Installer." + Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(lease.tree.CanonicalRoot.ToUpperInvariant())));
         // A mutex must be released by the thread that owns it, so one dedicated thread holds it
         // for the whole lease while async code may resume elsewhere.
         var thread = new Thread(() =>

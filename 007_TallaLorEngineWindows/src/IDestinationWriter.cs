@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using TallaLor.Installer.Compatibility;
 
 namespace TallaLor.Engine.Windows
 {

@@ -1,7 +1,6 @@
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography.X509Certificates;
-using TallaLor.Installer.Compatibility;
 
 namespace TallaLor.Engine.Windows;
 
@@ -43,7 +42,7 @@ public static class MicrosoftInstallerTrust
             if (context.Length == 0 || context.Length > 65536 || context.Encoded == IntPtr.Zero) return false;
             var certificateBytes = new byte[(int)context.Length];
             Marshal.Copy(context.Encoded, certificateBytes, 0, certificateBytes.Length);
-            using var certificate = TallaLor.Installer.Compatibility.Cryptography.LoadCertificate(certificateBytes);
+            using var certificate = X509CertificateLoader.LoadCertificate(certificateBytes);
             // Only the leaf signer's subject is examined; an exact, case-sensitive organization
             // line is required.
             return certificate.SubjectName.Decode(X500DistinguishedNameFlags.UseNewLines).Split('\n').Any(line => line.Trim().Equals("O=Microsoft Corporation", StringComparison.Ordinal));

@@ -7,7 +7,6 @@ using System.Runtime.InteropServices;
 using System.Text;
 using Microsoft.Win32.SafeHandles;
 using TallaLor.Engine.Core.Protocol;
-using TallaLor.Installer.Compatibility;
 
 namespace TallaLor.Engine.Windows;
 
@@ -29,7 +28,7 @@ internal sealed class NativeTree : IDisposable
     public SafeFileHandle Root { get; }
     public NativeTree(string root)
     {
-        RootPath = Runtime.TrimEndingDirectorySeparator(Path.GetFullPath(root));
+        RootPath = Path.TrimEndingDirectorySeparator(Path.GetFullPath(root));
         if (!Directory.Exists(RootPath)) NativeFileSystem.CreateDirectories(RootPath);
         Root = NativeFileSystem.OpenDirectoryWithoutFollowingLinks(RootPath);
         try { CanonicalRoot = NativeFileSystem.FinalPath(Root); }

@@ -33,10 +33,10 @@ public sealed class SafeDestination : IDestinationWriter, IDisposable
     /// </summary>
     internal static void ValidateRoot(string root)
     {
-        var full = Runtime.TrimEndingDirectorySeparator(Path.GetFullPath(root));
+        var full = Path.TrimEndingDirectorySeparator(Path.GetFullPath(root));
         var windows = Environment.GetFolderPath(Environment.SpecialFolder.Windows);
         var separator = Path.DirectorySeparatorChar;
-        if (windows.Length > 0 && (full.Equals(windows, StringComparison.OrdinalIgnoreCase) || full.StartsWith(Runtime.Concat(Runtime.AsSpan(windows), Runtime.SingleSpan(ref separator)), StringComparison.OrdinalIgnoreCase))) throw new InstallerEngineException(ErrorCode.PreconditionFailed);
+        if (windows.Length > 0 && (full.Equals(windows, StringComparison.OrdinalIgnoreCase) || full.StartsWith(string.Concat(windows.AsSpan(), new ReadOnlySpan<char>(ref separator)), StringComparison.OrdinalIgnoreCase))) throw new InstallerEngineException(ErrorCode.PreconditionFailed);
         foreach (var denied in new[] { Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86) }) if (denied.Length > 0 && full.Equals(denied, StringComparison.OrdinalIgnoreCase)) throw new InstallerEngineException(ErrorCode.PreconditionFailed);
     }
     public static SafeDestination Open(string root, bool allowOwnedResume)
@@ -81,14 +81,14 @@ public sealed class SafeDestination : IDestinationWriter, IDisposable
     /// Hashing gives each relative path one fixed staging name under a flat folder, so a retry
     /// reuses the same file.
     /// </summary>
-    private static string StagePath(string path) => "staging/" + Runtime.ToHexString(Cryptography.HashData(System.Text.Encoding.UTF8.GetBytes(path))).ToLowerInvariant() + ".tmp";
+    private static string StagePath(string path) => "staging/" + Convert.ToHexString(SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(path))).ToLowerInvariant() + ".tmp";
     public Stream CreateStaging(string relativePath)
     {
         ManifestValidator.ValidateRelativePath(relativePath);
         var slash = relativePath.LastIndexOf('/');
         // The parent directory is created now so the commit rename has a target.
         tree.DirectoryHandle(slash < 0 ? "" : relativePath.Substring(0, slash), true);
-        if (Runtime.Remove(stages, relativePath, out var old)) old.Dispose();
+        if (stages.Remove(relativePath, out var old)) old.Dispose();
         // OpenOrCreate can reopen a staging file left by an earlier attempt; the SetLength(0)
         // below discards its old bytes.
         var handle = tree.FileHandle(".tallalor-install/" + StagePath(relativePath), FileMode.OpenOrCreate, FileAccess.ReadWrite, true);
@@ -129,7 +129,7 @@ public sealed class SafeDestination : IDestinationWriter, IDisposable
         using var parentHandle = tree.FileHandle(temp, FileMode.CreateNew, FileAccess.ReadWrite, true);
         // Data is flushed to disk before the rename, so the final name never points at partly
         // written content.
-        using (var stream = new FileStream(NativeFileSystem.Duplicate(parentHandle), FileAccess.ReadWrite, 64 * 1024, false)) { Runtime.Write(stream, bytes); stream.Flush(true); }
+        using (var stream = new FileStream(NativeFileSystem.Duplicate(parentHandle), FileAccess.ReadWrite, 64 * 1024, false)) { stream.Write(bytes); stream.Flush(true); }
         var slash = final.LastIndexOf('/'); var parent = tree.DirectoryHandle(final.Substring(0, slash), true);
         Runtime.RetryMetadataRename(parentHandle, parent, final.Substring(slash + 1), NativeFileSystem.Rename);
     }

@@ -4,7 +4,6 @@ using System.Runtime.InteropServices;
 using System.Threading;
 using System.Text;
 using System.IO;
-using TallaLor.Installer.Compatibility;
 
 namespace TallaLor.Engine.Windows;
 /// <summary>

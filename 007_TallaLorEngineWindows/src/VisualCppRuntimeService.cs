@@ -8,7 +8,6 @@ using System.Security.Cryptography;
 using System.Threading;
 using System.Threading.Tasks;
 using TallaLor.Engine.Core.Protocol;
-using TallaLor.Installer.Compatibility;
 using Microsoft.Win32;
 
 namespace TallaLor.Engine.Windows
@@ -105,7 +104,7 @@ namespace TallaLor.Engine.Windows
                     {
                         // Redirects are followed by hand in DownloadAsync so every hop can be
                         // checked against the host allow-list.
-                        var handler = new LegacyHttpHandler { AllowAutoRedirect = false, ConnectTimeout = Runtime.FromSeconds(15) };
+                        var handler = new SocketsHttpHandler { AllowAutoRedirect = false, ConnectTimeout = TimeSpan.FromSeconds(15) };
                         // The per-request and per-read timeouts in DownloadAsync replace the
                         // client-wide timeout, which would otherwise cap the whole download.
                         created = new HttpClient(handler) { Timeout = System.Threading.Timeout.InfiniteTimeSpan };
@@ -198,9 +197,9 @@ namespace TallaLor.Engine.Windows
             while (redirects <= 5)
             {
                 if (!Official(uri)) throw new RuntimeSetupException("runtimeDownloadFailed");
-                using (var timeout = Runtime.CreateLinkedTokenSource(ct))
+                using (var timeout = CancellationTokenSource.CreateLinkedTokenSource(ct))
                 {
-                    timeout.CancelAfter(Runtime.FromSeconds(30));
+                    timeout.CancelAfter(TimeSpan.FromSeconds(30));
                     using (var request = new HttpRequestMessage(HttpMethod.Get, uri))
                     using (var response = await http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, timeout.Token))
                     {
@@ -228,7 +227,7 @@ namespace TallaLor.Engine.Windows
                         // missing length is allowed and enforced while streaming.
                         if (length.HasValue && (length.Value <= 0 || length.Value > MaximumBytes))
                             throw new RuntimeSetupException("runtimeDownloadFailed");
-                        var input = await Runtime.ReadAsStreamAsync(response.Content, ct);
+                        var input = await response.Content.ReadAsStreamAsync(ct);
                         try
                         {
                             using (var output = directory.Open(name, FileMode.CreateNew, FileAccess.Write))
@@ -237,17 +236,17 @@ namespace TallaLor.Engine.Windows
                                 long total = 0;
                                 for (;;)
                                 {
-                                    using (var readTimeout = Runtime.CreateLinkedTokenSource(ct))
+                                    using (var readTimeout = CancellationTokenSource.CreateLinkedTokenSource(ct))
                                     {
                                         // Each read gets its own 120 second limit, so a stalled
                                         // connection fails while a slow but steady download may
                                         // run longer.
-                                        readTimeout.CancelAfter(Runtime.FromSeconds(120));
-                                        int count = await Runtime.ReadAsync(input, buffer, readTimeout.Token);
+                                        readTimeout.CancelAfter(TimeSpan.FromSeconds(120));
+                                        int count = await input.ReadAsync(buffer, readTimeout.Token);
                                         if (count == 0) break;
                                         total += count;
                                         if (total > MaximumBytes) throw new RuntimeSetupException("runtimeDownloadFailed");
-                                        await Runtime.WriteAsync(output, new ReadOnlyMemory<byte>(buffer, 0, count), ct);
+                                        await output.WriteAsync(new ReadOnlyMemory<byte>(buffer, 0, count), ct);
                                     }
                                 }
                                 // An empty body, or one whose size differs from Content-Length,
@@ -259,7 +258,7 @@ namespace TallaLor.Engine.Windows
                         }
                         finally
                         {
-                            if (input != null) await Runtime.DisposeAsync(input);
+                            if (input != null) await input.DisposeAsync();
                         }
                         return;
                     }
@@ -281,7 +280,7 @@ namespace TallaLor.Engine.Windows
             {
                 // The wait ignores cancellation on purpose, since an elevated installer already
                 // running cannot be abandoned half way.
-                await Runtime.WaitForExitAsync(process, CancellationToken.None);
+                await process.WaitForExitAsync(CancellationToken.None);
                 return process.ExitCode;
             }
         }

@@ -4,7 +4,6 @@ using TallaLor.Engine.Core.Protocol;
 using TallaLor.Engine.Desktop;
 using TallaLor.Engine.Installation;
 using TallaLor.Engine.Windows;
-using TallaLor.Installer.Compatibility;
 using System;
 using System.Diagnostics;
 using System.IO;
@@ -62,7 +61,7 @@ public partial class App : Application
         var sessions = new SessionStore(anchor);
         Func<string, int, IProgress<TransferProgress>, CancellationToken, Task> runSession =
             new InstallCoordinator(resolver, sessions, blocks, assembler).RunAsync;
-        var previewEntered = new CompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        var previewEntered = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
         // The "is" pattern binds as "renderPreview && (state is a or b or c or d)", so these four
         // states replace the real session with a scripted one.
         if (renderPreview && state is "downloading" or "paused" or "completed" or "failed")
@@ -130,7 +129,7 @@ public partial class App : Application
             Task installation = model.StartAsync();
             // Bounded wait: if the scripted session never reports within 10 s, rendering continues
             // from whatever state is reached.
-            await Runtime.WaitAsync(previewEntered.Task, Runtime.FromSeconds(10));
+            await Task.WhenAny(previewEntered.Task, Task.Delay(TimeSpan.FromSeconds(10)));
             if (state == "paused")
             {
                 await model.PauseAsync();

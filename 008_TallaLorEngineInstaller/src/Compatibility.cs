@@ -2,11 +2,10 @@ using System.IO;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Windows;
-using Microsoft.Win32;
 
 namespace TallaLor.Installer.Compatibility;
 
-internal static partial class Runtime
+internal static class Runtime
 {
     [DllImport("user32.dll", CharSet = CharSet.Unicode)]
     private static extern int MessageBoxW(IntPtr owner, string text, string caption, uint type);
@@ -31,14 +30,4 @@ internal static partial class Runtime
 
     /// <summary>Closes the window once the current Closing handler has returned.</summary>
     public static void CloseInstallerWindowDeferred(Window window) => window.Dispatcher.BeginInvoke(window.Close);
-}
-
-/// <summary>The system folder picker.</summary>
-internal sealed class FolderDialog
-{
-    private readonly OpenFolderDialog dialog = new();
-    public bool Multiselect { get => dialog.Multiselect; set => dialog.Multiselect = value; }
-    public string Title { get => dialog.Title; set => dialog.Title = value; }
-    public string FolderName => dialog.FolderName;
-    public bool? ShowDialog(Window owner) => dialog.ShowDialog(owner);
 }

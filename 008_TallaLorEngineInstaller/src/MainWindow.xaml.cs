@@ -20,7 +20,7 @@ public partial class MainWindow
 
     private void Browse(object sender, RoutedEventArgs e)
     {
-        var dialog = new TallaLor.Installer.Compatibility.FolderDialog { Multiselect = false, Title = ((InstallerViewModel)DataContext)["destination"] };
+        var dialog = new Microsoft.Win32.OpenFolderDialog { Multiselect = false, Title = ((InstallerViewModel)DataContext)["destination"] };
         // Only an accepted dialog changes the destination; cancelling keeps the current path.
         if (dialog.ShowDialog(this).GetValueOrDefault()) ((InstallerViewModel)DataContext).Destination = dialog.FolderName;
     }

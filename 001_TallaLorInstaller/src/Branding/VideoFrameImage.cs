@@ -9,7 +9,6 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
-using TallaLor.Installer.Compatibility;
 
 namespace TallaLor.Installer
 {
@@ -81,7 +80,7 @@ namespace TallaLor.Installer
             this.IsHitTestVisible = false;
             this.presentationTimer = new DispatcherTimer(
                 DispatcherPriority.Input, this.Dispatcher);
-            this.presentationTimer.Interval = Runtime.FromMilliseconds(15);
+            this.presentationTimer.Interval = TimeSpan.FromMilliseconds(15);
             this.presentationTimer.Tick += Present;
         }
 
@@ -539,10 +538,10 @@ namespace TallaLor.Installer
                         Check(Method<GetPresentationAttribute>(this.reader, 12)(
                             this.reader, MediaSource, ref key, out duration));
                         // Rejects an unexpected value type, a nonpositive duration, or one beyond
-                        // Runtime.FromHours(1).
+                        // TimeSpan.FromHours(1).
                         if ((duration.Type != 20 && duration.Type != 21) ||
                             duration.Value <= 0 || duration.Value >
-                            Runtime.FromHours(1).Ticks)
+                            TimeSpan.FromHours(1).Ticks)
                             throw new InvalidDataException(
                                 "Invalid packaged video duration.");
                         this.DurationTicks = duration.Value;
