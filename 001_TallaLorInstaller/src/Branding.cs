@@ -55,14 +55,14 @@ public static class Branding
             "M28,66 L0,50 0,16 28,0 56,16 56,50 Z M28,66 L28,100 M28,100 L0,84 M28,100 L56,84";
             // The transparent 56×100 rectangle fixes the drawing bounds to the tile size. This
             // keeps the tiles aligned even though the stroked lines extend past their geometry.
-            var half = new GeometryDrawing(Brushes.Transparent, null,
+            var bounds = new GeometryDrawing(Brushes.Transparent, null,
                 new RectangleGeometry(new Rect(0, 0, 56, 100)));
             var lines = new GeometryDrawing(null,
                 new Pen(InstallerAppearance.Brush(InstallerDesign.Current.Text(
                     InstallerAppearance.IsLight(window) ? "light_accent_color" : "accent_color")), 2),
                 Geometry.Parse(Hexagon));
             var art = new DrawingGroup();
-            art.Children.Add(half);
+            art.Children.Add(bounds);
             art.Children.Add(lines);
         var pattern = new DrawingBrush(art)
         {
@@ -270,23 +270,21 @@ public static class Branding
             throw new InvalidOperationException("Unexpected reference installer layout.");
         }
 
-        var design = InstallerDesign.Current;
-
-        var settingsType = window.DataContext.GetType();
-        var settings = settingsType.GetField("settings",
+        var modelType = window.DataContext.GetType();
+        var settings = modelType.GetField("settings",
             System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
             ?.GetValue(window.DataContext);
-        var channel = settings?.GetType().GetField("file",
+        var settingsFile = settings?.GetType().GetField("file",
             System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
             ?.GetValue(settings) as string;
         // When the settings object names a file that does not exist yet, destination and shortcut
         // are seeded from the connection data. An existing file keeps its own values.
-        if(channel != null && !File.Exists(channel))
+        if(settingsFile != null && !File.Exists(settingsFile))
         {
             var connection = InstallerDesign.Connection;
-            settingsType.GetProperty("Destination")!.SetValue(window.DataContext,
+            modelType.GetProperty("Destination")!.SetValue(window.DataContext,
                 connection.GetProperty("installDestination").GetString());
-            settingsType.GetProperty("CreateShortcut")!.SetValue(window.DataContext,
+            modelType.GetProperty("CreateShortcut")!.SetValue(window.DataContext,
                 connection.GetProperty("desktopShortcut").GetBoolean());
         }
 
@@ -311,7 +309,7 @@ public static class Branding
             var replacement = CreateLayer(window);
             // Children that hold resources, such as the background video, are disposed before the
             // old layer is removed. Replacing the layer alone would leave them running.
-            foreach (var adjustable in layer.Children.OfType<System.IDisposable>()) adjustable.Dispose();
+            foreach (var disposable in layer.Children.OfType<System.IDisposable>()) disposable.Dispose();
             root.Children.Remove(layer);
             layer = replacement;
             root.Children.Insert(1, layer);
@@ -415,7 +413,7 @@ public static class Branding
         if(light) Place(layer, new Border
         {
             Name = "TallaLorLightEarthBlend", Width = 404, Height = footer.Height,
-            Background = InstallerAppearance.Brush("#e8eef5"),
+            Background = InstallerAppearance.Brush(InstallerAppearance.LightBackground),
             Opacity = .88, OpacityMask = footer.OpacityMask, IsHitTestVisible = false
         }, 0, design.Number("footer_top"));
 

@@ -179,14 +179,14 @@ internal sealed class InstallerAppearance {
         (string)window.DataContext.GetType().GetProperty("SelectedCulture")!.GetValue(window.DataContext)!
     )[key];
     void UpdateLabel() {
-        string culture = T(Light ? "darkMode" : "lightMode");
+        string label = T(Light ? "darkMode" : "lightMode");
         glyph.Text = Light ? "\uF186" : "\uF185";
         // When the design forbids choosing, the toggle stays visible but disabled, and its tooltip,
         // shown on the disabled toggle too, explains that the theme is managed.
         toggle.IsEnabled = InstallerDesign.Current.Flag("allow_color_mode_choice");
-        toggle.ToolTip = toggle.IsEnabled ? culture : T("themeManaged");
+        toggle.ToolTip = toggle.IsEnabled ? label : T("themeManaged");
         ToolTipService.SetShowOnDisabled(toggle, true);
-        AutomationProperties.SetName(toggle, culture);
+        AutomationProperties.SetName(toggle, label);
     }
     internal void Refresh() {
         InstallerDesign design = InstallerDesign.Current;
@@ -364,7 +364,7 @@ internal sealed class InstallerAppearance {
         }
     }
     static void StopShine(Button button) {
-        if (((FrameworkTemplate)button.Template).FindName("ShineOffset", button)
+        if (button.Template.FindName("ShineOffset", button)
             is TranslateTransform offset) {
             offset.BeginAnimation(TranslateTransform.XProperty, null);
             // -1.4 is the resting position and also the animation's first key frame, so a stopped
@@ -379,7 +379,7 @@ internal sealed class InstallerAppearance {
             StopShine(button);
             return;
         }
-        if (((FrameworkTemplate)button.Template).FindName("ShineOffset", button)
+        if (button.Template.FindName("ShineOffset", button)
             is TranslateTransform offset) {
             var animation = new DoubleAnimationUsingKeyFrames {
                 Duration = TimeSpan.FromMilliseconds(600),

@@ -79,12 +79,12 @@ namespace TallaLor.Installer
         /// </summary>
         public static string NormalizeCulture(string value)
         {
-            string text = (value ?? "en").Trim().Replace('_', '-');
+            string culture = (value ?? "en").Trim().Replace('_', '-');
             foreach (LanguageOption language in Languages)
-                if (text.Equals(language.Culture, StringComparison.OrdinalIgnoreCase) ||
-                    text.Equals(language.SiteCode.Replace('_', '-'), StringComparison.OrdinalIgnoreCase))
+                if (culture.Equals(language.Culture, StringComparison.OrdinalIgnoreCase) ||
+                    culture.Equals(language.SiteCode.Replace('_', '-'), StringComparison.OrdinalIgnoreCase))
                     return language.Culture;
-            string prefix = text.Split('-')[0];
+            string prefix = culture.Split('-')[0];
             // "tl" is mapped to "fil-PH" before the prefix search, which compares the "tl" prefix
             // against listed cultures and would not reach a "fil" culture.
             if (prefix.Equals("tl", StringComparison.OrdinalIgnoreCase)) return "fil-PH";
@@ -148,8 +148,8 @@ namespace TallaLor.Installer
                 picker, System.Windows.Controls.Primitives.Selector.SelectedValueProperty);
             var culture = (string)window.DataContext.GetType().GetProperty("SelectedCulture")
                 .GetValue(window.DataContext);
-            System.Type context = window.DataContext.GetType();
-            object settings = context.GetField("settings",
+            System.Type contextType = window.DataContext.GetType();
+            object settings = contextType.GetField("settings",
                 BindingFlags.Instance | BindingFlags.NonPublic)?.GetValue(window.DataContext);
             string settingsFile = settings?.GetType().GetField("file",
                 BindingFlags.Instance | BindingFlags.NonPublic)?.GetValue(settings) as string;
@@ -159,7 +159,7 @@ namespace TallaLor.Installer
                 settingsFile != null && !File.Exists(settingsFile))
             {
                 culture = NormalizeCulture(InstallerDesign.Current.Text("default_language"));
-                context.GetProperty("SelectedCulture").SetValue(window.DataContext, culture);
+                contextType.GetProperty("SelectedCulture").SetValue(window.DataContext, culture);
             }
             System.Windows.Data.BindingOperations.ClearBinding(
                 picker, System.Windows.Controls.Primitives.Selector.SelectedValueProperty);

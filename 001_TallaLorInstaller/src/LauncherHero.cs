@@ -170,8 +170,7 @@ namespace TallaLor.Installer
         private static StudioLogo DefaultHeroLogo()
         {
             var navLogo = new StudioLogo { shared = true, source = "website_nav", mode = "image", font = "fugaz", accent_font = "fugaz", font_weight = 400, title = "TallaLor", accent_title = "", rim = "#fff1b1", main_color = "#efb84f", highlight = "#fff1b1", accent_color = "#ffffff", accent_highlight = "#ffffff", outline = "#1e0a01", outline_width = 3, scale_percent = 100, imagecenter_scale_percent = 100, mascot_size = 75, mascot_x = 50, mascot_y = 50, effects = new Dictionary<string, object> { { "nav_center_mode", "none" }, { "nav_palette", "original" } } };
-            var title = new StudioLogo { shared = true, source = "website_hero", mode = "lettering", font = "trajan", accent_font = "trajan", font_weight = 700, title = "Age of", accent_title = "Ymir", main_color = "#e2993e", highlight = "#fff266", accent_color = "#d9f4ff", accent_highlight = "#ffffff", outline = "#10344a", outline_width = 8, rim = "#fff266", glow = 11, mascot_enabled = true, mascot = "themes/default/includes/img/tallalor/mascots/ymir-hammer.png", mascot_size = 23, mascot_x = 46, mascot_y = 48, effects = new Dictionary<string, object> { { "hero_ring_enabled", true }, { "hero_ring_size_percent", 74 }, { "hero_ring_offset_x", 0 }, { "hero_ring_offset_y", 0 }, { "hero_ring_logo", navLogo }, { "logo_motion", true }, { "logo_shine", true }, { "logo_shine_color", "#ffffff" }, { "logo_snow", false }, { "logo_snow_color", "#ffffff" }, { "logo_fireflies", true }, { "logo_fireflies_color", "#9edff0" }, { "logo_frost", true }, { "logo_frost_color", "#c9f3ff" }, { "logo_frost_strength", 50 }, { "logo_sparkles", true }, { "logo_sparkles_color", "#ffe6a3" }, { "logo_sparkles_size", 12 }, { "logo_sparkles_amount", 6 } } };
-            return title;
+            return new StudioLogo { shared = true, source = "website_hero", mode = "lettering", font = "trajan", accent_font = "trajan", font_weight = 700, title = "Age of", accent_title = "Ymir", main_color = "#e2993e", highlight = "#fff266", accent_color = "#d9f4ff", accent_highlight = "#ffffff", outline = "#10344a", outline_width = 8, rim = "#fff266", glow = 11, mascot_enabled = true, mascot = "themes/default/includes/img/tallalor/mascots/ymir-hammer.png", mascot_size = 23, mascot_x = 46, mascot_y = 48, effects = new Dictionary<string, object> { { "hero_ring_enabled", true }, { "hero_ring_size_percent", 74 }, { "hero_ring_offset_x", 0 }, { "hero_ring_offset_y", 0 }, { "hero_ring_logo", navLogo }, { "logo_motion", true }, { "logo_shine", true }, { "logo_shine_color", "#ffffff" }, { "logo_snow", false }, { "logo_snow_color", "#ffffff" }, { "logo_fireflies", true }, { "logo_fireflies_color", "#9edff0" }, { "logo_frost", true }, { "logo_frost_color", "#c9f3ff" }, { "logo_frost_strength", 50 }, { "logo_sparkles", true }, { "logo_sparkles_color", "#ffe6a3" }, { "logo_sparkles_size", 12 }, { "logo_sparkles_amount", 6 } } };
         }
 
         /// <summary>
@@ -262,17 +261,17 @@ namespace TallaLor.Installer
         /// </summary>
         private Geometry HeroSilhouette(BitmapSource source, double width, double height, bool uniform = false)
         {
-            Geometry pixels;
+            Geometry silhouette;
             // The cache is keyed by bitmap instance. Bitmaps come from the name cache, so the same
             // artwork maps to the same entry.
-            if (!this.heroSilhouettes.TryGetValue(source, out pixels))
+            if (!this.heroSilhouettes.TryGetValue(source, out silhouette))
             {
                 var imageWidth = source.PixelWidth;
                 var imageHeight = source.PixelHeight;
                 var pixelBytes = new byte[imageWidth * imageHeight * 4];
                 new FormatConvertedBitmap(source, PixelFormats.Bgra32, null, 0).CopyPixels(pixelBytes, imageWidth * 4, 0);
-                var image = new StreamGeometry { FillRule = FillRule.Nonzero };
-                using (var context = image.Open())
+                var runs = new StreamGeometry { FillRule = FillRule.Nonzero };
+                using (var context = runs.Open())
                 {
                     for (var row = 0; row < imageHeight; row++)
                     {
@@ -303,18 +302,18 @@ namespace TallaLor.Installer
                 }
                 // Merges the run rectangles into one outline, so strokes trace the shape and not
                 // every row seam.
-                pixels = image.GetOutlinedPathGeometry();
-                pixels.Freeze();
+                silhouette = runs.GetOutlinedPathGeometry();
+                silhouette.Freeze();
                 // Limits growth by dropping the whole cache at 32 entries.
                 if (this.heroSilhouettes.Count >= 32)
                 {
                     this.heroSilhouettes.Clear();
                 }
-                this.heroSilhouettes[source] = pixels;
+                this.heroSilhouettes[source] = silhouette;
             }
             // The cached geometry is frozen and shared, so each caller gets a clone to set its own
             // transform on.
-            var result = pixels.Clone();
+            var result = silhouette.Clone();
             var scaleX = width / source.PixelWidth;
             var scaleY = height / source.PixelHeight;
             if (uniform)
@@ -355,17 +354,17 @@ namespace TallaLor.Installer
                 // Ring height as a percent of the 176 frame: 74% gives 130.24. The width follows
                 // the emblem's 136:124 aspect, ≈ 142.8.
                 var size = 176 * LogoNumber(logo, "hero_ring_size_percent", 74) / 100.0;
-                var navHeight = size * 136 / 124;
-                var emblem = new Canvas { Width = navHeight, Height = size, Tag = "hero-ring" };
+                var ringWidth = size * 136 / 124;
+                var emblem = new Canvas { Width = ringWidth, Height = size, Tag = "hero-ring" };
                 // The area canvas is passed as the hover source, so the ring shine reacts to the
                 // same synthetic enter and leave as the lettering.
                 var back = this.NavWebsiteEmblem(backLogo, null, true, logo, area);
-                back.Width = navHeight;
+                back.Width = ringWidth;
                 back.Height = size;
                 emblem.Children.Add(back);
                 // Centres the ring on the mascot point, lifted 3 px like the hammer. The offsets
                 // are percents of the ring's own width and height.
-                Place(area, emblem, 520 * logo.mascot_x / 100.0 - navHeight / 2 + navHeight * LogoNumber(logo, "hero_ring_offset_x", 0) / 100.0, 176 * logo.mascot_y / 100.0 - 3 - size / 2 + size * LogoNumber(logo, "hero_ring_offset_y", 0) / 100.0);
+                Place(area, emblem, 520 * logo.mascot_x / 100.0 - ringWidth / 2 + ringWidth * LogoNumber(logo, "hero_ring_offset_x", 0) / 100.0, 176 * logo.mascot_y / 100.0 - 3 - size / 2 + size * LogoNumber(logo, "hero_ring_offset_y", 0) / 100.0);
                 if (LogoFlag(logo, "logo_sparkles"))
                 {
                     var anchors = new double[,] { { 17, 20, 0 }, { 82, 25, 2 }, { 76, 80, 4 }, { 22, 76, 6 }, { 50, 4, 1 }, { 96, 52, 3 }, { 49, 96, 5 }, { 5, 50, 7 } };
@@ -649,19 +648,19 @@ namespace TallaLor.Installer
             };
             // Uses clocks instead of BeginAnimation so each one can be sought to its phase right
             // after it is applied.
-            var opacity = (AnimationClock)animation(new[] { 0.0, 0, .95, .55, 0, 0 }).CreateClock();
+            var opacity = animation(new[] { 0.0, 0, .95, .55, 0, 0 }).CreateClock();
             star.ApplyAnimationClock(OpacityProperty, opacity);
             // Seeking by phase staggers sparkles that would otherwise flash at the same moment.
             opacity.Controller.SeekAlignedToLastTick(TimeSpan.FromSeconds(phase), TimeSeekOrigin.BeginTime);
-            var haloOpacity = (AnimationClock)animation(new[] { 0.0, 0, .5, .3, 0, 0 }).CreateClock();
+            var haloOpacity = animation(new[] { 0.0, 0, .5, .3, 0, 0 }).CreateClock();
             glow.ApplyAnimationClock(OpacityProperty, haloOpacity);
             haloOpacity.Controller.SeekAlignedToLastTick(TimeSpan.FromSeconds(phase), TimeSeekOrigin.BeginTime);
-            var scaleAnimation = (AnimationClock)animation(new[] { .12, .12, peak, .6, .12, .12 }).CreateClock();
+            var scaleAnimation = animation(new[] { .12, .12, peak, .6, .12, .12 }).CreateClock();
             // One clock drives both axes, so the star scales evenly.
             scale.ApplyAnimationClock(ScaleTransform.ScaleXProperty, scaleAnimation);
             scale.ApplyAnimationClock(ScaleTransform.ScaleYProperty, scaleAnimation);
             scaleAnimation.Controller.SeekAlignedToLastTick(TimeSpan.FromSeconds(phase), TimeSeekOrigin.BeginTime);
-            var rotation = (AnimationClock)animation(new[] { -12.0, -12, 0, 10, -12, -12 }).CreateClock();
+            var rotation = animation(new[] { -12.0, -12, 0, 10, -12, -12 }).CreateClock();
             rotate.ApplyAnimationClock(RotateTransform.AngleProperty, rotation);
             rotation.Controller.SeekAlignedToLastTick(TimeSpan.FromSeconds(phase), TimeSeekOrigin.BeginTime);
         }
@@ -809,19 +808,19 @@ namespace TallaLor.Installer
             {
                 // With a custom palette, tints only a ring-shaped band of the base, from 58% to
                 // 100% of this radius, fading at both edges.
-                var center = new RadialGradientBrush
+                var bandMask = new RadialGradientBrush
                 {
                     Center = new Point(0.5, 0.496),
                     GradientOrigin = new Point(0.5, 0.496),
                     RadiusX = 0.3309,
                     RadiusY = 0.363,
                 };
-                center.GradientStops.Add(new GradientStop(Colors.Transparent, 0));
-                center.GradientStops.Add(new GradientStop(Colors.Transparent, .58));
-                center.GradientStops.Add(new GradientStop(Colors.White, .64));
-                center.GradientStops.Add(new GradientStop(Colors.White, .94));
-                center.GradientStops.Add(new GradientStop(Colors.Transparent, 1));
-                baseMask.Children.Add(new Rectangle { Width = emblem.Width, Height = emblem.Height, Fill = ColorBrush(NavColor(logo, "nav_base_color", "#2984b9")), Opacity = .82, OpacityMask = center, Tag = "nav-base-tint" });
+                bandMask.GradientStops.Add(new GradientStop(Colors.Transparent, 0));
+                bandMask.GradientStops.Add(new GradientStop(Colors.Transparent, .58));
+                bandMask.GradientStops.Add(new GradientStop(Colors.White, .64));
+                bandMask.GradientStops.Add(new GradientStop(Colors.White, .94));
+                bandMask.GradientStops.Add(new GradientStop(Colors.Transparent, 1));
+                baseMask.Children.Add(new Rectangle { Width = emblem.Width, Height = emblem.Height, Fill = ColorBrush(NavColor(logo, "nav_base_color", "#2984b9")), Opacity = .82, OpacityMask = bandMask, Tag = "nav-base-tint" });
             }
             var rings = new List<RotateTransform>();
             foreach (var ring in new[] { "outer", "inner" })

@@ -281,12 +281,10 @@ namespace TallaLor.Installer
                 };
                 LocalizedName(item, GetResource());
                 Style(item);
-                // A copy of the loop key is captured for the click handler.
-                string selected = key;
                 item.Click += delegate
                 {
                     if (sfx) Effect(false);
-                    Toggle(selected);
+                    Toggle(key);
                 };
                 panel.Children.Add(item);
                 if (key == "bgm")
@@ -400,10 +398,10 @@ namespace TallaLor.Installer
         void Apply()
         {
             if (stopped) return;
-            bool design = InstallerDesign.Current.Flag("audio_enabled");
+            bool audioEnabled = InstallerDesign.Current.Flag("audio_enabled");
             // Music never starts before the first user interaction, or when audio is disabled in
             // the design, or when bgm is off.
-            if (!design || !bgm || !interacted)
+            if (!audioEnabled || !bgm || !interacted)
             {
                 Emit("music-pause", 0);
                 timer.Stop();
@@ -583,14 +581,14 @@ namespace TallaLor.Installer
             if (time < start || time >= end) return 0;
             double local = time - start;
             double ramp = rampEnd - start;
-            // Exponential frequency sweep: progress is the log-rate at which frequency moves from
+            // Exponential frequency sweep: sweepRate is the log-rate at which frequency moves from
             // "from" to "to" over the ramp; equal frequencies give 0 and a constant tone.
-            double progress = from == to ? 0 : Math.Log(to / from) / ramp;
+            double sweepRate = from == to ? 0 : Math.Log(to / from) / ramp;
             // Phase is the integral of frequency. During the ramp, from*(e^(k*t)-1)/k; after it,
             // the phase keeps growing at the steady "to" rate so the wave stays continuous.
-            double phase = 2 * Math.PI * (progress == 0
+            double phase = 2 * Math.PI * (sweepRate == 0
                 ? from * local
-                : from * (Math.Exp(progress * Math.Min(local, ramp)) - 1) / progress + to * Math.Max(0, local - ramp));
+                : from * (Math.Exp(sweepRate * Math.Min(local, ramp)) - 1) / sweepRate + to * Math.Max(0, local - ramp));
             // The triangle wave is built as asin(sin(phase)) scaled by 2/pi, so it spans -1..1
             // like the sine.
             double wave = triangle ? 2 / Math.PI * Math.Asin(Math.Sin(phase)) : Math.Sin(phase);
@@ -640,15 +638,15 @@ namespace TallaLor.Installer
                 // Any missing property, wrong type or other schema aborts the load through the
                 // exception or the return, leaving the defaults in place.
                 if (root.GetProperty("schema").GetInt32() != 1) return;
-                bool value = root.GetProperty("bgm").GetBoolean();
-                bool voice = root.GetProperty("sfx").GetBoolean();
+                bool music = root.GetProperty("bgm").GetBoolean();
+                bool effects = root.GetProperty("sfx").GetBoolean();
                 int level = root.GetProperty("volume").GetInt32();
                 double start = root.GetProperty("position").GetDouble();
                 // All values are checked before any is assigned, so a partly invalid file never
                 // applies half its settings.
                 if (level < 0 || level > 100 || !double.IsFinite(start) || start < 0 || start >= 86400) return;
-                bgm = value;
-                sfx = voice;
+                bgm = music;
+                sfx = effects;
                 volume = level;
                 position = start;
                 // hasPreferences stops UpdateDesign from resetting these values to the design

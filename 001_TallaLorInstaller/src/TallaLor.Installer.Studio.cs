@@ -93,17 +93,17 @@ internal sealed partial class InstallerDesign {
         return new(document.RootElement);
     }
     static InstallerDesign Embedded() {
-        var installer = new InstallerDesign(Resource("Snapshot.json"));
+        var design = new InstallerDesign(Resource("Snapshot.json"));
         // Every non-empty asset value is a bundled media name, so it must exist as a resource or
         // loading fails; Distinct avoids verifying the same file twice.
-        foreach (var name in installer.Values.Where(v => IsAsset(v.Key) && v.Value.GetString() != "").Select(v => v.Value.GetString()!).Distinct()) {
+        foreach (var name in design.Values.Where(v => IsAsset(v.Key) && v.Value.GetString() != "").Select(v => v.Value.GetString()!).Distinct()) {
             using var stream = typeof(InstallerDesign).Assembly.GetManifestResourceStream("TallaLor.Installer.Studio.Media." + name)
                 ?? throw new InvalidDataException("Bundled studio media missing.");
             using var memory = new MemoryStream();
             stream.CopyTo(memory);
-            installer.Media[name] = VerifiedMedia(name, memory.ToArray(), CacheFolder(false));
+            design.Media[name] = VerifiedMedia(name, memory.ToArray(), CacheFolder(false));
         }
-        return installer;
+        return design;
     }
     internal static string CacheFolder(bool preview) => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Age of Ymir Installer", preview ? "studio-preview" : "studio");
     internal static string VerifiedMedia(string name, byte[] bytes, string folder) {
@@ -180,16 +180,16 @@ internal sealed partial class InstallerStudioConnection : IDisposable {
         try {
             var cached = Path.Combine(folder, "presentation.json");
             if (File.Exists(cached)) {
-                var installer = InstallerDesign.Parse(File.ReadAllBytes(cached));
-                foreach (var media in RequestedMedia(installer)) {
+                var design = InstallerDesign.Parse(File.ReadAllBytes(cached));
+                foreach (var media in RequestedMedia(design)) {
                     var cachedFile = Path.Combine(folder, media.Name);
                     // A cached presentation is applied only if every media file is present with
                     // its recorded length and hash; any failure drops the cache silently and keeps
                     // the current design.
                     if (new FileInfo(cachedFile).Length != media.Value.GetProperty("bytes").GetInt64()) throw new InvalidDataException();
-                    installer.Media[media.Name] = InstallerDesign.VerifiedMedia(media.Name, File.ReadAllBytes(cachedFile), folder);
+                    design.Media[media.Name] = InstallerDesign.VerifiedMedia(media.Name, File.ReadAllBytes(cachedFile), folder);
                 }
-                InstallerDesign.Use(installer);
+                InstallerDesign.Use(design);
                 refresh();
             }
         } catch (Exception) {}
@@ -233,8 +233,8 @@ internal sealed partial class InstallerStudioConnection : IDisposable {
             var identity = Convert.ToHexString(SHA256.HashData(bytes));
             // Identical bytes to the last applied response mean nothing to do.
             if (identity == currentIdentity) return;
-            var installer = InstallerDesign.Parse(bytes);
-            foreach (var media in RequestedMedia(installer)) {
+            var design = InstallerDesign.Parse(bytes);
+            foreach (var media in RequestedMedia(design)) {
                 var uri = new Uri(origin, media.Value.GetProperty("url").GetString()!);
                 // Media URLs must stay on the same scheme, host and port and under the base path,
                 // so a presentation cannot pull files from elsewhere.
@@ -243,8 +243,7 @@ internal sealed partial class InstallerStudioConnection : IDisposable {
                 var cachedFile = Path.Combine(folder, media.Name);
                 byte[]? file = null;
                 if (File.Exists(cachedFile)) {
-                    var existing = new FileInfo(cachedFile);
-                    if (existing.Length == media.Value.GetProperty("bytes").GetInt64()) {
+                    if (new FileInfo(cachedFile).Length == media.Value.GetProperty("bytes").GetInt64()) {
                         var cachedBytes = File.ReadAllBytes(cachedFile);
                         if (Convert.ToHexString(SHA256.HashData(cachedBytes)).ToLowerInvariant() == media.Name[..64]) file = cachedBytes;
                     }
@@ -252,25 +251,25 @@ internal sealed partial class InstallerStudioConnection : IDisposable {
                 file ??= await Read(uri, 25165824);
                 if (file.Length != media.Value.GetProperty("bytes").GetInt64())
                     throw new InvalidDataException("Media length changed.");
-                installer.Media[media.Name] = InstallerDesign.VerifiedMedia(media.Name, file, folder);
+                design.Media[media.Name] = InstallerDesign.VerifiedMedia(media.Name, file, folder);
             }
             if (closed) return;
             var presentation = InstallerDesign.Current;
             // If applying the new design or refreshing throws, the previous design is restored and
             // refreshed before rethrowing, so the UI never stays half-switched.
-            try { InstallerDesign.Use(installer); refresh(); }
+            try { InstallerDesign.Use(design); refresh(); }
             catch { InstallerDesign.Use(presentation); refresh(); throw; }
             // The identity is recorded only after a successful apply, so a failed attempt is
             // retried on the next tick.
             currentIdentity = identity;
             InstallerDesign.AtomicWrite(Path.Combine(folder, "presentation.json"), bytes);
             InstallerDesign.AtomicWrite(Path.Combine(folder, "status.json"), JsonSerializer.SerializeToUtf8Bytes(new {
-                schema = 1, revision = installer.Revision, appliedUtc = DateTime.UtcNow, state = "applied",
+                schema = 1, revision = design.Revision, appliedUtc = DateTime.UtcNow, state = "applied",
             }));
             // Media files not referenced by the applied design are removed; files that are locked
             // are skipped.
             foreach (var file in Directory.EnumerateFiles(folder))
-                if (Regex.IsMatch(Path.GetFileName(file), "^[0-9a-f]{64}\\.(png|jpg|webp|mp4|mp3|ogg|m4a)$") && !installer.Media.ContainsValue(file)) {
+                if (Regex.IsMatch(Path.GetFileName(file), "^[0-9a-f]{64}\\.(png|jpg|webp|mp4|mp3|ogg|m4a)$") && !design.Media.ContainsValue(file)) {
                     try { File.Delete(file); } catch (IOException) {}
                 }
         } catch (Exception) {

@@ -176,7 +176,7 @@ namespace TallaLor.Installer
                         this.durationTicks = reader.DurationTicks;
                     }
                     Stopwatch realTime = Stopwatch.StartNew();
-                    long firstVideo = -1;
+                    long firstTimestamp = -1;
                     long lastPosition = -1;
                     int loop = 0;
                     int missing = 0;
@@ -207,17 +207,17 @@ namespace TallaLor.Installer
                             missing = 0;
                             if (timestamp < 0 || timestamp < lastPosition)
                                 throw new InvalidDataException("Invalid video timestamp order.");
-                            if (firstVideo < 0)
+                            if (firstTimestamp < 0)
                             {
-                                firstVideo = timestamp;
+                                firstTimestamp = timestamp;
                                 realTime.Restart();
                             }
                             // This is the number of milliseconds until the frame is due, counted
                             // from the first frame of the current loop. Example: a timestamp
-                            // 2,000,000 ticks after firstVideo is due at 200 ms; with 150 ms
+                            // 2,000,000 ticks after firstTimestamp is due at 200 ms; with 150 ms
                             // elapsed the worker sleeps 50 ms. A negative wait means the frame is
                             // late and is handed over at once.
-                            double wait = (timestamp - firstVideo) / 10000.0
+                            double wait = (timestamp - firstTimestamp) / 10000.0
                                 - realTime.Elapsed.TotalMilliseconds;
                             // A frame more than five seconds ahead of the clock is rejected rather
                             // than waited on.
@@ -273,7 +273,7 @@ namespace TallaLor.Installer
                             // gives 10,300,000.
                             long duration = reader.DurationTicks > lastPosition
                                 ? reader.DurationTicks : lastPosition + reader.FrameTicks;
-                            double wait = (duration - firstVideo) / 10000.0
+                            double wait = (duration - firstTimestamp) / 10000.0
                                 - realTime.Elapsed.TotalMilliseconds;
                             if (wait > 5000)
                                 throw new InvalidDataException("Invalid video duration.");
@@ -283,10 +283,10 @@ namespace TallaLor.Installer
                             reader.Rewind();
                             loop++;
                             producedInLoop = 0;
-                            // Resetting firstVideo makes the next loop's first frame restart the
+                            // Resetting firstTimestamp makes the next loop's first frame restart the
                             // real-time clock. Timestamps are therefore ordered and timed only
                             // within one loop.
-                            firstVideo = lastPosition = -1;
+                            firstTimestamp = lastPosition = -1;
                         }
                     }
                 }
@@ -649,7 +649,7 @@ namespace TallaLor.Installer
             }
             public bool Read(byte[] pixels, out long timestamp, out bool end)
             {
-                IntPtr sample = IntPtr.Zero, buffer = IntPtr.Zero, matrix = IntPtr.Zero;
+                IntPtr sample = IntPtr.Zero, buffer = IntPtr.Zero, twoDBuffer = IntPtr.Zero;
                 timestamp = 0;
                 end = false;
                 try
@@ -668,18 +668,18 @@ namespace TallaLor.Installer
                     // A read with no sample is not an error; the caller counts these.
                     if (sample == IntPtr.Zero)
                         return false;
-                    Check(Method<GetBuffer>(sample, 41)(sample, out buffer));
-                    Guid cameraBuffer = Buffer2D;
+                    Check(Method<ConvertToContiguousBuffer>(sample, 41)(sample, out buffer));
+                    Guid interfaceId = Buffer2D;
                     // When the buffer supports the queried interface, Lock2D's pointer and pitch
                     // are used directly. Otherwise the flat buffer is copied using the stride from
                     // ReadFormat.
-                    if (Marshal.QueryInterface(buffer, ref cameraBuffer, out matrix) >= 0)
+                    if (Marshal.QueryInterface(buffer, ref interfaceId, out twoDBuffer) >= 0)
                     {
                         IntPtr top;
                         int pitch;
-                        Check(Method<Lock2D>(matrix, 3)(matrix, out top, out pitch));
+                        Check(Method<Lock2D>(twoDBuffer, 3)(twoDBuffer, out top, out pitch));
                         try { CopyRows(top, pitch, pixels, this.Width, this.Height); }
-                        finally { Check(Method<Unlock>(matrix, 4)(matrix)); }
+                        finally { Check(Method<Unlock>(twoDBuffer, 4)(twoDBuffer)); }
                     }
                     else
                     {
@@ -713,7 +713,7 @@ namespace TallaLor.Installer
                 finally
                 {
                     // Released in reverse order of acquisition, on success and on failure.
-                    Release(ref matrix);
+                    Release(ref twoDBuffer);
                     Release(ref buffer);
                     Release(ref sample);
                 }
@@ -890,7 +890,7 @@ namespace TallaLor.Installer
             [UnmanagedFunctionPointer(CallingConvention.StdCall)]
             private delegate int GetUInt64(IntPtr self, ref Guid key, out ulong value);
             [UnmanagedFunctionPointer(CallingConvention.StdCall)]
-            private delegate int GetBuffer(IntPtr self, out IntPtr buffer);
+            private delegate int ConvertToContiguousBuffer(IntPtr self, out IntPtr buffer);
             [UnmanagedFunctionPointer(CallingConvention.StdCall)]
             private delegate int Lock2D(IntPtr self, out IntPtr top, out int pitch);
             [UnmanagedFunctionPointer(CallingConvention.StdCall)]
