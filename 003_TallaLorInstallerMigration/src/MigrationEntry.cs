@@ -188,10 +188,10 @@ public static class MigrationEntry
             ProductId=maintenance.ProductId,Envelope=release.Envelope,
             ManifestBytes=release.ManifestBytes,PreviousProductRecord=maintenance.PreviousRecord,
             SourceConfiguration=tree.Read(Configuration,64*1024),SourceCursor=tree.Read(Cursor,4)};
-        var epoch=MigrationPolicy.Channel(plan.SourceConfiguration,false);
+        var channel=MigrationPolicy.Channel(plan.SourceConfiguration,false);
         var sourceCursor=MigrationPolicy.Cursor(plan.SourceCursor);
         // On the main channel, only source cursors up to 141 are accepted.
-        if(epoch=="/patch/main/"&&sourceCursor>141)
+        if(channel=="/patch/main/"&&sourceCursor>141)
             throw new InvalidDataException("This legacy history is newer than the reviewed migration.");
         var entries=new HashSet<string>(release.Manifest.Files.Select(file=>file.Path),
             StringComparer.OrdinalIgnoreCase);
@@ -208,7 +208,7 @@ public static class MigrationEntry
         {
             if(release.Manifest.Files.Single(file=>file.Path.Equals("Age of Ymir.exe",
                 StringComparison.OrdinalIgnoreCase)).Sha256!=
-                "340f6de534cd10a04fb4ee5c77c5a04261ff1491c48de90c8b62e2881b985e6f")
+                MigrationPolicy.ProductionGame)
                 throw new InvalidDataException("Loose-data migration requires the reviewed production game profile.");
             plan.DataDirectoryIdentity=tree.DirectoryIdentity("data");
         }

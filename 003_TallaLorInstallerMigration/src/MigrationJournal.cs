@@ -101,7 +101,7 @@ internal sealed class MigrationJournal : IDisposable {
         } catch { stream.Dispose(); throw; }
     }
     static PinnedRelease Authenticate(MigrationPlan plan, byte[] publicKey) {
-        if (plan?.Envelope is null || plan.ManifestBytes is null || plan.ManifestBytes.Length > 16 * 1024 * 1024) throw new InvalidDataException("Missing signed full-client migration target.");
+        if (plan?.Envelope is null || plan.ManifestBytes is null || plan.ManifestBytes.Length > ProtocolLimits.ManifestBytes) throw new InvalidDataException("Missing signed full-client migration target.");
         LatestPayload payload = LatestSigner.Verify(plan.Envelope, publicKey);
         if (Hash(plan.ManifestBytes) != payload.ManifestSha256) throw new InvalidDataException("The migration manifest changed.");
         ReleaseManifest manifest = ProtocolJson.Read<ReleaseManifest>(plan.ManifestBytes);
@@ -145,9 +145,9 @@ internal sealed class MigrationJournal : IDisposable {
         HashSet<string> predecessors = new(byHash.Values.Where(record => record.Previous is not null).Select(record => record.Previous), StringComparer.Ordinal);
         // The head is the only event no other event names as predecessor; several heads mean a
         // fork.
-        string[] roots = byHash.Keys.Where(hash => !predecessors.Contains(hash)).ToArray();
-        if (roots.Length != 1) throw new InvalidDataException("A forked or incomplete migration chain requires review.");
-        string next = roots[0]; HashSet<string> seen = new(StringComparer.Ordinal);
+        string[] heads = byHash.Keys.Where(hash => !predecessors.Contains(hash)).ToArray();
+        if (heads.Length != 1) throw new InvalidDataException("A forked or incomplete migration chain requires review.");
+        string next = heads[0]; HashSet<string> seen = new(StringComparer.Ordinal);
         while (next is not null) {
             // Walking from head to the first event detects missing links and cycles; events not
             // reached are rejected below.
@@ -156,7 +156,7 @@ internal sealed class MigrationJournal : IDisposable {
         }
         if (Records.Count != byHash.Count) throw new InvalidDataException("Unattached migration events require review.");
         // The walk collected head-first, so reversing gives replay order starting at begin.
-        Records.Reverse(); Head = roots[0];
+        Records.Reverse(); Head = heads[0];
         PlanHash = Records[0].Event.PlanHash;
         if (Records[0].Event.Kind != "begin" || Records.Any(record => record.Event.PlanHash != PlanHash)) throw new InvalidDataException("The migration plan changed mid-transaction.");
         byte[] planBytes = Hold(PlanPath(PlanHash), 24 * 1024 * 1024); if (Hash(planBytes) != PlanHash) throw new InvalidDataException("The migration plan changed.");

@@ -116,7 +116,7 @@ internal static class MigrationPolicy
   {
     Channel(configuration, target: true);
     // The target's channel must be the new path, and its cursor must be at least 7.
-    if(Cursor(cursor) < 7) throw new InvalidDataException("The signed target predates the reviewed migration-guarded launcher.");
+    if(Cursor(cursor) < MinimumGuardedTargetSequence) throw new InvalidDataException("The signed target predates the reviewed migration-guarded launcher.");
   }
 
   public static void Target(ReleaseManifest manifest)

@@ -40,24 +40,24 @@ internal static class MigrationResources {
         if (stagedSettings.Equals(rootSettings, StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("The signed factory resource profile must be staged separately.");
         Assembly assembly = Assembly.Load(authenticatedHelper);
         Type documentType = assembly.GetType("AgeOfBeldemex.ResourceToggle.DataIniDocument", true)!, programType = assembly.GetType("AgeOfBeldemex.ResourceToggle.Program", true)!;
-        MethodInfo load = documentType.GetMethod("Load", BindingFlags.Static | BindingFlags.NonPublic)!, unchanged = documentType.GetMethod("IsUnchanged", BindingFlags.Instance | BindingFlags.NonPublic)!, current = documentType.GetMethod("IsCurrentFileUnchanged", BindingFlags.Instance | BindingFlags.NonPublic)!;
-        FieldInfo marker = documentType.GetField("Marker", BindingFlags.Instance | BindingFlags.NonPublic)!; if (marker is null) throw new InvalidDataException("The maintained resource-profile marker API changed.");
+        MethodInfo load = documentType.GetMethod("Load", Methods)!, unchanged = documentType.GetMethod("IsUnchanged", Members)!, current = documentType.GetMethod("IsCurrentFileUnchanged", Members)!;
+        FieldInfo marker = documentType.GetField("Marker", Members)!; if (marker is null) throw new InvalidDataException("The maintained resource-profile marker API changed.");
         object baseline = Invoke(load, null, rootSettings), staged = Invoke(load, null, stagedSettings);
         // Ensures the parsed documents come from exactly the captured source and signed bytes, not
         // a later edit.
         if (!(bool)Invoke(unchanged, baseline, sourceDataIni) || !(bool)Invoke(unchanged, staged, signedFactoryDataIni)) throw new InvalidDataException("A resource profile changed before validation.");
-        List<string> resources = (List<string>)Invoke(programType.GetMethod("GetResources", BindingFlags.Static | BindingFlags.NonPublic)!, null, baseline), stagedResources = (List<string>)Invoke(programType.GetMethod("GetResources", BindingFlags.Static | BindingFlags.NonPublic)!, null, staged);
+        List<string> resources = (List<string>)Invoke(programType.GetMethod("GetResources", Methods)!, null, baseline), stagedResources = (List<string>)Invoke(programType.GetMethod("GetResources", Methods)!, null, staged);
         // Each list must hold 1 to 32 distinct names, the staged profile carries no marker, and it
         // names neither graymap.grf nor chibi.grf.
         if (resources.Count == 0 || resources.Count > 32 || stagedResources.Count == 0 || stagedResources.Count > 32 || resources.Distinct(StringComparer.OrdinalIgnoreCase).Count() != resources.Count || stagedResources.Distinct(StringComparer.OrdinalIgnoreCase).Count() != stagedResources.Count || marker.GetValue(staged) is not null || stagedResources.Any(name => name.Equals("graymap.grf", StringComparison.OrdinalIgnoreCase) || name.Equals("chibi.grf", StringComparison.OrdinalIgnoreCase))) throw new InvalidDataException("The resource-profile baseline is not an ordinary signed client.");
-        int request; int chibiState;
+        int grayState; int chibiState;
         try {
-            request = (int)Invoke(programType.GetMethod("QueryGray", BindingFlags.Static | BindingFlags.NonPublic)!, null, root, resources);
-            chibiState = (int)Invoke(programType.GetMethod("QueryChibi", BindingFlags.Static | BindingFlags.NonPublic)!, null, root, resources, marker.GetValue(baseline));
+            grayState = (int)Invoke(programType.GetMethod("QueryGray", Methods)!, null, root, resources);
+            chibiState = (int)Invoke(programType.GetMethod("QueryChibi", Methods)!, null, root, resources, marker.GetValue(baseline));
         } catch (Exception ex) { throw new InvalidDataException("The maintained helper rejected the existing resource profile.", ex); }
         // Only 0 and 1 are accepted; the files are checked again after the queries so edits made
         // during them are caught.
-        if (request is not 0 and not 1 || chibiState is not 0 and not 1 || !(bool)Invoke(current, baseline, rootSettings) || !(bool)Invoke(current, staged, stagedSettings)) throw new InvalidDataException("The resource profile changed during validation.");
+        if (grayState is not 0 and not 1 || chibiState is not 0 and not 1 || !(bool)Invoke(current, baseline, rootSettings) || !(bool)Invoke(current, staged, stagedSettings)) throw new InvalidDataException("The resource profile changed during validation.");
         // An enabled chibi state gets its own exception so callers can handle it apart from a
         // corrupt profile.
         if (chibiState == 1) throw new MigrationChibiEnabledException();
