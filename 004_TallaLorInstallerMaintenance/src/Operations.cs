@@ -41,8 +41,8 @@ internal sealed class ProductTree : IDisposable
         path = Path.GetFullPath(path).TrimEnd(Path.DirectorySeparatorChar);
         // Paths of three characters or fewer, such as a bare drive after trimming, are refused.
         if (!Directory.Exists(path) || path.Length <= 3) throw new IOException("The installed folder is unavailable.");
-        foreach (var protectedPath in new[] { Environment.SpecialFolder.Windows, Environment.SpecialFolder.System, Environment.SpecialFolder.ProgramFiles, Environment.SpecialFolder.ProgramFilesX86, Environment.SpecialFolder.UserProfile, Environment.SpecialFolder.DesktopDirectory, Environment.SpecialFolder.Personal })
-        { var special = Environment.GetFolderPath(protectedPath).TrimEnd(Path.DirectorySeparatorChar); if (special.Length != 0 && (path.Equals(special, StringComparison.OrdinalIgnoreCase) || ((protectedPath is Environment.SpecialFolder.Windows or Environment.SpecialFolder.System) && path.StartsWith(special + "\\", StringComparison.OrdinalIgnoreCase)))) throw new IOException("A system or personal root cannot be used for removal."); }
+        foreach (var protectedFolder in new[] { Environment.SpecialFolder.Windows, Environment.SpecialFolder.System, Environment.SpecialFolder.ProgramFiles, Environment.SpecialFolder.ProgramFilesX86, Environment.SpecialFolder.UserProfile, Environment.SpecialFolder.DesktopDirectory, Environment.SpecialFolder.Personal })
+        { var special = Environment.GetFolderPath(protectedFolder).TrimEnd(Path.DirectorySeparatorChar); if (special.Length != 0 && (path.Equals(special, StringComparison.OrdinalIgnoreCase) || ((protectedFolder is Environment.SpecialFolder.Windows or Environment.SpecialFolder.System) && path.StartsWith(special + "\\", StringComparison.OrdinalIgnoreCase)))) throw new IOException("A system or personal root cannot be used for removal."); }
         // If reading properties or the identity fails, the partly built tree is disposed before
         // the exception propagates.
         tree = Invoke(() => Activator.CreateInstance(TreeType, path)!); try
@@ -78,7 +78,7 @@ internal sealed class ProductTree : IDisposable
                 var path = parent.Length == 0 ? entry.Item1 : parent + "/" + entry.Item1; ManifestValidator.ValidateRelativePath(path); results.Add((path, entry.Item2));
                 // The Retained folder is listed itself but never descended into, so its contents
                 // are not part of the walked entries.
-                if (entry.Item2 && !path.Equals("TallaLorExt/Installer/Retained", StringComparison.OrdinalIgnoreCase)) pending.Push(path);
+                if (entry.Item2 && !path.Equals(ProductMaintenance.RetainedMigrationPath, StringComparison.OrdinalIgnoreCase)) pending.Push(path);
             }
         }
         return results;

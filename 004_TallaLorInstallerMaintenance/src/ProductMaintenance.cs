@@ -217,7 +217,7 @@ namespace TallaLor.Installer.Maintenance
                     // deletion stops part way, the folder still carries a record and the
                     // uninstaller that can finish the job.
                     var selected = entries.Where(e => !e.Item2 && (removePersonalFiles || known.Contains(e.Item1))).Select(e => e.Item1).OrderBy(p => p.Equals(RecordPath, StringComparison.OrdinalIgnoreCase) ? 2 : p.Equals(UninstallerPath, StringComparison.OrdinalIgnoreCase) ? 1 : 0).ThenBy(p => p, StringComparer.Ordinal).ToArray();
-                    var handles = new List<SafeFileHandle>(); var sizes = new List<long>(); long total = 0, assembled = 0;
+                    var handles = new List<SafeFileHandle>(); var sizes = new List<long>(); long total = 0, removed = 0;
                     try
                     {
                         foreach (var path in selected)
@@ -233,7 +233,7 @@ namespace TallaLor.Installer.Maintenance
                         // or record is deleted. Until then a failure leaves the product registered
                         // with its maintenance files still present; after it, the registration
                         // never points at a folder missing those files.
-                        for (int i = 0; i < handles.Count; i++) { if (!recordRemoved && (selected[i].Equals(UninstallerPath, StringComparison.OrdinalIgnoreCase) || selected[i].Equals(RecordPath, StringComparison.OrdinalIgnoreCase))) { registration.Remove(record); recordRemoved = true; } tree.Delete(handles[i]); handles[i].Dispose(); assembled = checked(assembled + sizes[i]); progress?.Report(new TransferProgress("assemble", assembled, total, selected[i])); }
+                        for (int i = 0; i < handles.Count; i++) { if (!recordRemoved && (selected[i].Equals(UninstallerPath, StringComparison.OrdinalIgnoreCase) || selected[i].Equals(RecordPath, StringComparison.OrdinalIgnoreCase))) { registration.Remove(record); recordRemoved = true; } tree.Delete(handles[i]); handles[i].Dispose(); removed = checked(removed + sizes[i]); progress?.Report(new TransferProgress("assemble", removed, total, selected[i])); }
                     }
                     finally { foreach (var handle in handles) handle.Dispose(); }
                     // Longest paths first so children are emptied before their parents;

@@ -253,7 +253,7 @@ public static class UninstallHost
             VerifySelf(executable, product);
             string nonce = Guid.NewGuid().ToString("N"), temporaryFolder = TemporaryFolder(nonce);
             using (ProductTree installed = new(root))
-                WriteTemporary(temporaryFolder, installed.Read("TallaLorExt/Tools/Uninstall.exe", 268435456));
+                WriteTemporary(temporaryFolder, installed.Read(ProductMaintenance.UninstallerPath, 268435456));
             using Process current = Process.GetCurrentProcess();
             // A backslash right before the closing quote would escape that quote when the child
             // parses its command line, so a trailing one is doubled. For example, a root of

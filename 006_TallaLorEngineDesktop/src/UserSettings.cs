@@ -28,7 +28,7 @@ public sealed class UserSettings
         {
             File.WriteAllBytes(temp, JsonSerializer.SerializeToUtf8Bytes(value with
             {
-                Concurrency = 4
+                Concurrency = DownloadConcurrency
             }));
             File.Move(temp, file, true);
         }

@@ -170,8 +170,7 @@ public partial class App : Application
             renderWidth = 374;
             renderTarget.MaxHeight = Math.Max(360, runtimeWindow.MaxHeight - 40);
             renderTarget.Measure(new Size(renderWidth, double.PositiveInfinity));
-            Size desired = renderTarget.DesiredSize;
-            renderHeight = (int)Math.Ceiling(desired.Height);
+            renderHeight = (int)Math.Ceiling(renderTarget.DesiredSize.Height);
         }
         renderTarget.Measure(new Size(renderWidth, renderHeight));
         renderTarget.Arrange(new Rect(0, 0, renderWidth, renderHeight));
