@@ -35,11 +35,11 @@ public static class BlockDecoder
 		}
 		else
 		{
-			using var brotli = new BrotliDecoder(); int start = 0, length = 0; bool done = true;
+			using var brotli = new BrotliDecoder(); int start = 0, length = 0; bool needInput = true;
 			while (true)
 			{
 				ct.ThrowIfCancellationRequested();
-				if (done)
+				if (needInput)
 				{
 					// A read is needed, but either the whole stored length has been consumed or
 					// the buffer is full of unconsumed input; both mean the stream cannot finish,
@@ -62,7 +62,7 @@ public static class BlockDecoder
 				// DestinationTooSmall with no progress would spin forever, so it is treated as
 				// corrupt data.
 				if (status == OperationStatus.InvalidData || (consumed == 0 && produced == 0 && status == OperationStatus.DestinationTooSmall)) Fail();
-				done = status == OperationStatus.NeedMoreData;
+				needInput = status == OperationStatus.NeedMoreData;
 			}
 		}
 		// A further readable byte means the stored stream is longer than declared; digests are

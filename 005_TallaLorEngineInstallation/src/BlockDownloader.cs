@@ -50,10 +50,10 @@ public sealed class BlockDownloader
 				using var response = await client.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, ct);
 				HttpTransport.CheckResponse(response, uri);
 				// Redirects are never followed and are permanent failures, as is a missing object.
-				if (response.StatusCode == HttpStatusCode.Found || response.StatusCode == HttpStatusCode.MovedPermanently || response.StatusCode == HttpStatusCode.TemporaryRedirect || (int)response.StatusCode == 308 || response.StatusCode == HttpStatusCode.NotFound) throw new PermanentTransferException();
+				if (response.StatusCode == HttpStatusCode.Found || response.StatusCode == HttpStatusCode.MovedPermanently || response.StatusCode == HttpStatusCode.TemporaryRedirect || response.StatusCode == HttpStatusCode.PermanentRedirect || response.StatusCode == HttpStatusCode.NotFound) throw new PermanentTransferException();
 				// Only 429 and 5xx responses are retried; other 4xx responses and 301 are
 				// permanent.
-				bool throttled = (int)response.StatusCode == 429; bool retryable = throttled || response.StatusCode >= HttpStatusCode.InternalServerError;
+				bool throttled = response.StatusCode == HttpStatusCode.TooManyRequests; bool retryable = throttled || response.StatusCode >= HttpStatusCode.InternalServerError;
 				if (response.StatusCode == HttpStatusCode.Moved || (response.StatusCode >= HttpStatusCode.BadRequest && !retryable)) throw new PermanentTransferException();
 				if (retryable) throw new TransferRetryException(RetryWait(response, attempt));
 				// A 200 is accepted only for a fresh download and a 206 only for a resume whose

@@ -57,14 +57,13 @@ public sealed class ReleaseResolver
 
         try
         {
-            // The pointer file is capped at 1 MiB (1 << 20 = 1,048,576 bytes). The manifest is
-            // capped at 16 MiB.
-            var latestBytes = await FetchAsync(_client, new Uri(origin, "latest.json"), 1 << 20, deadline.Token);
+            // The pointer file is capped at 1 MiB. The manifest is capped at 16 MiB.
+            var latestBytes = await FetchAsync(_client, new Uri(origin, "latest.json"), ProtocolLimits.LatestBytes, deadline.Token);
             var envelope = ProtocolJson.Read<SignedLatest>(latestBytes);
             // The signature is checked before ManifestPath is used, so the second request only
             // goes to a path taken from a verified payload.
             var payload = LatestSigner.Verify(envelope, spki);
-            var manifestBytes = await FetchAsync(_client, new Uri(origin, payload.ManifestPath), 16 * 1024 * 1024, deadline.Token);
+            var manifestBytes = await FetchAsync(_client, new Uri(origin, payload.ManifestPath), ProtocolLimits.ManifestBytes, deadline.Token);
             return Verify(envelope, payload, manifestBytes);
         }
         catch (JsonException exception) { throw new InstallerEngineException(ErrorCode.InvalidRelease, innerException: exception); }
@@ -76,7 +75,7 @@ public sealed class ReleaseResolver
         // The size cap is checked again here because Save also reaches this check with bytes it
         // did not fetch. The digest is compared as lowercase hex, so the payload's ManifestSha256
         // must be lowercase to match.
-        if (bytes.Length > 16 * 1024 * 1024
+        if (bytes.Length > ProtocolLimits.ManifestBytes
             || Convert.ToHexString(SHA256.HashData(bytes)).ToLowerInvariant() != payload.ManifestSha256)
             throw new InstallerEngineException(ErrorCode.InvalidRelease);
 
@@ -184,7 +183,7 @@ public sealed partial class SessionStore
     /// </summary>
     private static PinnedRelease Verify(SignedLatest envelope, LatestPayload payload, byte[] bytes)
     {
-        if (bytes.Length > 16 * 1024 * 1024
+        if (bytes.Length > ProtocolLimits.ManifestBytes
             || Convert.ToHexString(SHA256.HashData(bytes)).ToLowerInvariant() != payload.ManifestSha256)
             throw new InstallerEngineException(ErrorCode.InvalidRelease);
         var manifest = ProtocolJson.Read<ReleaseManifest>(bytes);

@@ -20,7 +20,7 @@ FileEntry[] missingFiles=manifest.Files.Where(f=>!verifiedFiles.Contains(f.Path)
 // Sums full lengths of unverified files plus stored length of each distinct unverified block, less
 // bytes already partly downloaded for it, clamped to 0..StoredLength. A block shared by several
 // files counts once.
-required=checked(Margin+missingFiles.Sum(f=>f.Length)+missingFiles.SelectMany(f=>f.Blocks).DistinctBy(b=>b.ObjectSha256).Where(b=>!verifiedBlocks.Contains(b.ObjectSha256)).Sum(b=>{long r=b.StoredLength;long partial=partialBytes==null?0L:partialBytes.GetValueOrDefault(b.ObjectSha256);return checked(r-Math.Clamp(partial,0L,(long)b.StoredLength));}));
+required=checked(Margin+missingFiles.Sum(f=>f.Length)+missingFiles.SelectMany(f=>f.Blocks).DistinctBy(b=>b.ObjectSha256).Where(b=>!verifiedBlocks.Contains(b.ObjectSha256)).Sum(b=>{long partial=partialBytes==null?0L:partialBytes.GetValueOrDefault(b.ObjectSha256);return checked(b.StoredLength-Math.Clamp(partial,0L,b.StoredLength));}));
 }
 catch(OverflowException overflow){throw new InstallerEngineException(ErrorCode.InsufficientSpace,null,overflow);}
 // The uninstaller room is added outside the try, so an overflow here escapes as a plain

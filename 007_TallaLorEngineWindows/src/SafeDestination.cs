@@ -35,8 +35,7 @@ public sealed class SafeDestination : IDestinationWriter, IDisposable
     {
         var full = Path.TrimEndingDirectorySeparator(Path.GetFullPath(root));
         var windows = Environment.GetFolderPath(Environment.SpecialFolder.Windows);
-        var separator = Path.DirectorySeparatorChar;
-        if (windows.Length > 0 && (full.Equals(windows, StringComparison.OrdinalIgnoreCase) || full.StartsWith(string.Concat(windows.AsSpan(), new ReadOnlySpan<char>(ref separator)), StringComparison.OrdinalIgnoreCase))) throw new InstallerEngineException(ErrorCode.PreconditionFailed);
+        if (windows.Length > 0 && (full.Equals(windows, StringComparison.OrdinalIgnoreCase) || full.StartsWith(windows + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))) throw new InstallerEngineException(ErrorCode.PreconditionFailed);
         foreach (var denied in new[] { Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86) }) if (denied.Length > 0 && full.Equals(denied, StringComparison.OrdinalIgnoreCase)) throw new InstallerEngineException(ErrorCode.PreconditionFailed);
     }
     public static SafeDestination Open(string root, bool allowOwnedResume)
@@ -126,12 +125,12 @@ public sealed class SafeDestination : IDestinationWriter, IDisposable
         // The Guid "N" format gives 32 hex digits, so a leftover bootstrap temp matches the
         // pattern in IsUninitialized.
         var final = Internal(path); var temp = final + "." + Guid.NewGuid().ToString("N") + ".tmp";
-        using var parentHandle = tree.FileHandle(temp, FileMode.CreateNew, FileAccess.ReadWrite, true);
+        using var tempHandle = tree.FileHandle(temp, FileMode.CreateNew, FileAccess.ReadWrite, true);
         // Data is flushed to disk before the rename, so the final name never points at partly
         // written content.
-        using (var stream = new FileStream(NativeFileSystem.Duplicate(parentHandle), FileAccess.ReadWrite, 64 * 1024, false)) { stream.Write(bytes); stream.Flush(true); }
+        using (var stream = new FileStream(NativeFileSystem.Duplicate(tempHandle), FileAccess.ReadWrite, 64 * 1024, false)) { stream.Write(bytes); stream.Flush(true); }
         var slash = final.LastIndexOf('/'); var parent = tree.DirectoryHandle(final.Substring(0, slash), true);
-        Runtime.RetryMetadataRename(parentHandle, parent, final.Substring(slash + 1), NativeFileSystem.Rename);
+        Runtime.RetryMetadataRename(tempHandle, parent, final.Substring(slash + 1), NativeFileSystem.Rename);
     }
     /// <summary>
     /// Tree entries use full relative names, for example ".tallalor-install/state.json".

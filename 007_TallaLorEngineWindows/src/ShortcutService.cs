@@ -23,9 +23,9 @@ public static partial class ShortcutService
         if (target.Length >= 260) throw new PathTooLongException("Shortcut target exceeds the ShellLink path limit.");
         var link = new ShellLink();
         try {
-            var value = (IShellLinkW)link;
-            value.SetPath(target); value.SetWorkingDirectory(Path.GetFullPath(root)); value.SetArguments("");
-            value.SetDescription("TallaLor Launcher"); value.SetIconLocation(target, 0);
+            var shellLink = (IShellLinkW)link;
+            shellLink.SetPath(target); shellLink.SetWorkingDirectory(Path.GetFullPath(root)); shellLink.SetArguments("");
+            shellLink.SetDescription("TallaLor Launcher"); shellLink.SetIconLocation(target, 0);
             ((System.Runtime.InteropServices.ComTypes.IPersistFile)link).Save(Path.GetFullPath(shortcutPath), true);
             // OnSta needs a result value; 0 is ignored.
             return 0;
@@ -35,13 +35,13 @@ public static partial class ShortcutService
         var link = new ShellLink();
         try {
             ((System.Runtime.InteropServices.ComTypes.IPersistFile)link).Load(Path.GetFullPath(shortcutPath), 0);
-            var value = (IShellLinkW)link;
+            var shellLink = (IShellLinkW)link;
             // Buffers match the 260-character limit enforced in Create.
             var path = new StringBuilder(260); var directory = new StringBuilder(260);
             // We deliberately read the stored absolute path; no shell resolution, UI, or path re-binding occurs.
-            Marshal.ThrowExceptionForHR(value.GetPath(path, path.Capacity, IntPtr.Zero, 4u));
+            Marshal.ThrowExceptionForHR(shellLink.GetPath(path, path.Capacity, IntPtr.Zero, 4u));
             // Unlike GetPath, this method is not PreserveSig, so a failing HRESULT throws here.
-            value.GetWorkingDirectory(directory, directory.Capacity);
+            shellLink.GetWorkingDirectory(directory, directory.Capacity);
             return new ShortcutInfo(path.ToString(), directory.ToString());
         } finally { Marshal.FinalReleaseComObject(link); }
     });
