@@ -22,7 +22,7 @@ public class LooksTests
         return memory.ToArray();
     }
 
-    // The keys each reader asks for, as the code in 001_TallaLorInstaller/src names them.
+    // The keys each reader asks for, as the code in TallaLor.Installer/src names them.
     static readonly string[] TextKeys = ["accent_color", "light_accent_color", "text_color", "light_text_color", "panel_color", "light_panel_color",
         "body_font", "caption", "window_title", "color_mode", "default_background", "default_language", "audio_track", "logo_mode", "logo_title",
         "logo_accent_title", "logo_color", "logo_highlight", "logo_accent", "logo_outline"];
